@@ -1,0 +1,9 @@
+using System.Threading;
+
+namespace BulletEngine
+{
+    public interface IThreadLocal
+    {
+        void FreeData(Thread thread_id);
+    }
+}

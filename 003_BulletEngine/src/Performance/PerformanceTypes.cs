@@ -1,0 +1,14 @@
+namespace BulletEngine.Performance
+{
+    public interface IResetable
+    {
+        void Reset();
+    }
+    public enum PerformanceViewerMode
+    {
+        ByTracker,
+        ByThread,
+        ByThreadMergeAll,
+        ByThreadMergeNames,
+    }
+}
