@@ -15,6 +15,7 @@ namespace BulletEngine
                 case Logger.eLogLevel.Info:    return "Info";
                 case Logger.eLogLevel.Warning: return "Warning";
                 case Logger.eLogLevel.Error:   return "Error";
+                case Logger.eLogLevel.fatalerror: return "Fatal Error";
                 // Reached by values with no case here, including integers cast to the enum.
                 default:                       return "??? Unknown ???";
             }

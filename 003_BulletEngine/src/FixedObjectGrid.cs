@@ -104,7 +104,7 @@ namespace BulletEngine
             int index;
             if(FindObjectInList(obj, out index))
             {
-                m_ObjectList.RemoveAt(index, permutable: true);
+                m_ObjectList.RemoveAt(index, bSwapLast: true);
             }
         }
 
@@ -369,7 +369,7 @@ namespace BulletEngine
                     if(list[i] == obj)
                     {
                         // found; remove
-                        list.RemoveAt(i, permutable: true);
+                        list.RemoveAt(i, bSwapLast: true);
                         break;
                     }
                 }

@@ -74,7 +74,7 @@ namespace BulletEngine
 
 	// called when the game is exiting.  We need to clean up our threadpool before exiting or some
 	// threads may hang around in the background, thus causing the process to never terminate
-		protected override void OnExiting(object sender, EventArgs args)
+		protected override void OnExiting(object sender, ExitingEventArgs args)
 		{
 			// Pool threads are drained first; the base exit continues only after they have
 			// stopped.

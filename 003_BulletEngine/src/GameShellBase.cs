@@ -139,7 +139,7 @@ namespace BulletEngine
 			whiteTex = new Texture2D(graphicsDevice: GraphicsDevice,
 									width: 1,
 									height: 1,
-									mipMap: false,
+									mipmap: false,
 									format: SurfaceFormat.Color);
 
 			// and EventHandler to make sure that our white texture is recreated when the graphic context is reset.

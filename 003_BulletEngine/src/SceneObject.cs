@@ -17,6 +17,8 @@ namespace BulletEngine
             Unlit,
             CreateShadowMap,
             LightWithShadowMap,
+            Wireframe,
+            CreateDepthMap,
         }
         /// <summary>
         /// This holds only three names, while ETechnique has five values, so it cannot be indexed

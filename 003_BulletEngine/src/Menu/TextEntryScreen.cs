@@ -52,7 +52,7 @@ namespace BulletEngine.Menu
             if (SelectedEntry == 0)
             {
                 // Eat inputs for text entry unless it's the cancel option selected
-                var controllerState = input.InputHandler.GetPlayerState();
+                var controllerState = input.InputHandler.GetPlayerState(null);
 
                 if (!controllerState.WasEscKeyPressed())
                 {

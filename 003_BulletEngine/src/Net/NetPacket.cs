@@ -225,6 +225,11 @@ namespace BulletEngine.Net
 				localGamer.SendData(m_NetBuffer, options);
 		}
 
+		internal void CopyTo(System.IO.Stream stream)
+		{
+			stream.Write(((System.IO.MemoryStream)m_NetBuffer.BaseStream).GetBuffer(), 0, Length);
+		}
+
 		/// <summary>
 		/// Rewinds to the start so the next writes overwrite the buffer from offset 0.
 		/// </summary>

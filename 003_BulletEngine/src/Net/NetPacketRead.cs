@@ -10,7 +10,7 @@ namespace BulletEngine.Net
     /// </summary>
     public sealed class NetPacketRead : NetPacket
     {
-        private PacketReader m_NetBuffer;
+        private PacketReader m_NetBuffer = new PacketReader();
 
         public NetPacketRead()
             : base(false)
@@ -20,6 +20,22 @@ namespace BulletEngine.Net
         {
             // Bytes left unread in the current packet.
             get { return m_NetBuffer.Length - m_NetBuffer.Position; }
+        }
+
+        public void Reset()
+        {
+            m_NetBuffer.BaseStream.SetLength(0);
+        }
+
+        /// <summary>
+        /// Appends what the writer holds and rewinds to read it from the start.
+        /// </summary>
+        public void FromPacketWriter(NetPacketWrite packet)
+        {
+            long start = m_NetBuffer.BaseStream.Length;
+            m_NetBuffer.BaseStream.Position = start;
+            packet.CopyTo(m_NetBuffer.BaseStream);
+            m_NetBuffer.BaseStream.Position = start;
         }
 
         // Pass-Through

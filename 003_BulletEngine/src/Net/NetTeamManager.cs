@@ -221,7 +221,7 @@ namespace BulletEngine.Net
                 if(player.TeamId != teamId)
                 {
                     // player missing from this roster!
-                    teamList.RemoveAt(i, permutable: true); // remove from this team
+                    teamList.RemoveAt(i, bSwapLast: true); // remove from this team
                     i--; // keep index the same (repeat)
 
                     // If the target list is full or the id is invalid, AddPlayer returns false and
@@ -254,7 +254,7 @@ namespace BulletEngine.Net
                 {
                     if (teamList[i] == player)
                     {
-                        teamList.RemoveAt(i, permutable: true);
+                        teamList.RemoveAt(i, bSwapLast: true);
                         break;
                     }
                 }

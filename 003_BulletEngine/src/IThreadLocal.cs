@@ -1,9 +1,0 @@
-using System.Threading;
-
-namespace BulletEngine
-{
-    public interface IThreadLocal
-    {
-        void FreeData(Thread thread_id);
-    }
-}
