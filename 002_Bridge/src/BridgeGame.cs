@@ -120,8 +120,8 @@ namespace Bridge
           {
             GameScreen topScreen   = ScreenManager.GetTopScreen();
 
-            if (topScreen is GameplayScreen)
-              (topScreen as GameplayScreen).EnablePauseScreen();  // always pause
+            if (topScreen is BridgeMenu.GameplayScreen)
+              (topScreen as BridgeMenu.GameplayScreen).EnablePauseScreen();  // always pause
           }
         };
     }
@@ -144,7 +144,7 @@ namespace Bridge
               m_MusicSongs.Append(Content.Load<Song>(path));
           }
           catch (ContentLoadException) {
-              Logger.Instance.WriteLine(Logger.eLogLevel.generalFail, "Failure loading: " + path);
+              Logger.Instance.WriteLine(Logger.eLogLevel.Error, "Failure loading: " + path);
           }
       }
 
@@ -270,9 +270,9 @@ namespace Bridge
 		string						text		= s_ButtonFont.GetFontText(button);
 		s_StringBuilder.Clear();
         s_StringBuilder.Append(text);
-		if ((justify & GameBase.eTextJustify.VertMask) == GameBase.eTextJustify.Top)
+		if ((justify & GameBase.eTextJustify.TopMiddleBottom) == GameBase.eTextJustify.Top)
 			anchorPos.Y -= s_ButtonFont.FontHeight / 3f;
-		else if ((justify & GameBase.eTextJustify.VertMask) == GameBase.eTextJustify.Bottom)
+		else if ((justify & GameBase.eTextJustify.TopMiddleBottom) == GameBase.eTextJustify.Bottom)
 			anchorPos.Y += s_ButtonFont.FontHeight / 3f;
 
 		Vector2						result		= DrawJustifiedText( s_StringBuilder, anchorPos, justify, color, batch, font );

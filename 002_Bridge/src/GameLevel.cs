@@ -226,8 +226,8 @@ namespace Bridge
                     }
                     catch(ContentLoadException e)
                     {
-                        Logger.Instance.WriteLine(Logger.eLogLevel.warning, "GameLevel: Failure loading " + m_LevelData.BackgroundImageName);
-                        Logger.Instance.WriteLine(Logger.eLogLevel.warning, e.ToString());
+                        Logger.Instance.WriteLine(Logger.eLogLevel.Warning, "GameLevel: Failure loading " + m_LevelData.BackgroundImageName);
+                        Logger.Instance.WriteLine(Logger.eLogLevel.Warning, e.ToString());
                         // Load failure is logged and then rethrown, so a level with a missing
                         // background image does not load.
                         throw;
@@ -246,9 +246,9 @@ namespace Bridge
             if(XmlSource.ReadXmlContent("Level/" + levelFilename, contentMgr, out ld, out e))
                 return new GameLevel(ld, contentMgr);
 
-            Logger.Instance.WriteLine(Logger.eLogLevel.warning, "Failure loading level: " + levelFilename);
+            Logger.Instance.WriteLine(Logger.eLogLevel.Warning, "Failure loading level: " + levelFilename);
             if (e != null)
-                Logger.Instance.WriteLine(Logger.eLogLevel.warning, e.ToString());
+                Logger.Instance.WriteLine(Logger.eLogLevel.Warning, e.ToString());
 
             return null;
         }

@@ -1,7 +1,7 @@
 using System;
 
 using BulletEngine;
-using GameLevel;
+using static Bridge.GameLevel;
 
 namespace Bridge
 {

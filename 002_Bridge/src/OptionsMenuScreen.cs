@@ -173,7 +173,7 @@ namespace Bridge
 			// the screen.
 			Color color = Color.White * ( TransitionAlpha / (float)byte.MaxValue );
 
-			GameShellBase.DrawJustifiedText( m_StringBuilder, versionStringPos, GameBase.eTextJustify.JustifyBottomRight, color, ScreenManager.SpriteBatch );
+			GameShellBase.DrawJustifiedText( m_StringBuilder, versionStringPos, GameBase.eTextJustify.RightBottom, color, ScreenManager.SpriteBatch );
 
 			ScreenManager.SpriteBatch.End();
 

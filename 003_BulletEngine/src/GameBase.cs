@@ -38,6 +38,10 @@ namespace BulletEngine
 
 			// Disable anti-aliasing
 			m_GraphicsManager.PreferMultiSampling = false;
+			// A game that prefers multisampling gets 4 samples: MonoGame asks for 32 before any
+			// device exists, which most drivers refuse, where XNA chose a count the adapter has.
+			m_GraphicsManager.PreparingDeviceSettings += (s, e) =>
+				e.GraphicsDeviceInformation.PresentationParameters.MultiSampleCount = Math.Min(e.GraphicsDeviceInformation.PresentationParameters.MultiSampleCount, 4);
 
 			// Setup the screen dimensions.
 			m_GraphicsManager.PreferredBackBufferWidth = 1280;

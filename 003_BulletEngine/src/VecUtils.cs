@@ -3,7 +3,7 @@ using Microsoft.Xna.Framework;
 
 namespace BulletEngine
 {
-    public class VecUtils
+    public static class VecUtils
     {
         /// <summary>
         /// A cast truncates toward zero, so a non-whole negative needs one subtracted: -1.5 gives
@@ -14,7 +14,7 @@ namespace BulletEngine
         /// Halves round away from zero: 2.5 gives 3 and -2.5 gives -2.99999, truncated to -2... so
         /// negative halves round toward zero, giving -2.
         /// </summary>
-        public static int Round_fast(float inVal) { return inVal >= 0 ? (int)(inVal + 0.5f) : (int)(inVal - 0.49999f); }
+        public static int Round_fast(this float inVal) { return inVal >= 0 ? (int)(inVal + 0.5f) : (int)(inVal - 0.49999f); }
         public static int Ceil_fast(float inVal)
         {
             if (inVal == (int)inVal)

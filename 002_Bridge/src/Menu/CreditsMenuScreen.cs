@@ -34,7 +34,7 @@ namespace Bridge.Menu
         public CreditsMenuScreen(bool isPopup)
             : base("Bridge Physics\nCredits")
         {
-            m_StringBuilder = new StringBuilderNG();
+            m_StringBuilder = new StringBuilderNG(1024);
 
 			// Flag that there is no need for the game to transition off when the menu is exited.
 			IsPopup = isPopup;
@@ -92,7 +92,7 @@ namespace Bridge.Menu
 
                 m_StringBuilder.Clear(); 
                 m_StringBuilder.Append(lhsText);
-                GameBase.eTextJustify justify = GameBase.eTextJustify.LeftCenter;
+                GameBase.eTextJustify justify = GameBase.eTextJustify.LeftMid;
                 Vector2 lhsAnchor = nextPos;
                 if (m_ScreenText[i].Length == 1)
                 {

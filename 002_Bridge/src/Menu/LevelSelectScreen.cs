@@ -184,13 +184,13 @@ namespace Bridge.Menu
 						// goes to the back entry instead of wrapping.
 						if (otherLevelEntry.WorldId > levelEntry.WorldId)
 						{
-							SelectedEntry = MenuEntries.Count - 1;
+							SelectedEntry = mapNamesSelection.Length;
 							bCallBase = false;
 						}
 					}
 					else
 					{
-						SelectedEntry = MenuEntries.Count - 1;
+						SelectedEntry = mapNamesSelection.Length;
 						bCallBase = false;
 					}
 				}
@@ -213,7 +213,7 @@ namespace Bridge.Menu
 					// Up from the top of a column leaves the grid and goes to the back entry.
 					if (levelEntry.LevelId == 1)
 					{
-						SelectedEntry = MenuEntries.Count - 1;
+						SelectedEntry = mapNamesSelection.Length;
 						bCallBase = false;
 					}
 				}
@@ -569,7 +569,7 @@ namespace Bridge.Menu
 				str.Clear().AppendInt(mapEntry.WorldId).Append("-").AppendInt(mapEntry.LevelId);
 				// The "world-level" label is right-aligned two star widths plus 5 units right of
 				// the preview origin.
-				GameShellBase.DrawJustifiedText(str, pos + new Vector2(5 + m_StarTexture.Width * devScale / 2.0f * 4, 0), GameBase.eTextJustify.RightCenter, Color.White * transitionAlpha, ScreenManager.SpriteBatch);
+				GameShellBase.DrawJustifiedText(str, pos + new Vector2(5 + m_StarTexture.Width * devScale / 2.0f * 4, 0), GameBase.eTextJustify.RightMid, Color.White * transitionAlpha, ScreenManager.SpriteBatch);
 
 				HighScores.BridgeGameHighScore hs;
 				if (m_HighScores.TryGetValue(mapEntry.Filename, out hs))
@@ -595,7 +595,7 @@ namespace Bridge.Menu
 
 					// Budget
 					str.Clear().Append("$").AppendInt(hs.BudgetUsed);
-					GameShellBase.DrawJustifiedText(str, pos + new Vector2(0, m_StarTexture.Height * devScale / 2.0f), GameBase.eTextJustify.RightCenter, Color.White * transitionAlpha, ScreenManager.SpriteBatch);
+					GameShellBase.DrawJustifiedText(str, pos + new Vector2(0, m_StarTexture.Height * devScale / 2.0f), GameBase.eTextJustify.RightMid, Color.White * transitionAlpha, ScreenManager.SpriteBatch);
 				}
 			}
 		}

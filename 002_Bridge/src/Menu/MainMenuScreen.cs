@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
-using BulletEngine.GameInfo;
 using BulletEngine;
 using BulletEngine.Menu;
 
@@ -150,7 +149,7 @@ namespace Bridge.Menu
  		else
 		{
 			MessageBoxScreen	messageBox = new MessageBoxScreen("Only LIVE profiles can purchase content", true);
-			GameShell.TheGameShell.ScreenManager.AddScreen(messageBox, e.PlayerIndex);
+			GameShellBase.TheGameShell.ScreenManager.AddScreen(messageBox, e.PlayerIndex);
 		}
 	}
 

@@ -50,8 +50,9 @@ namespace BulletEngine.Input
     public override void Update(DualGameTime gameTime)
     {
       ClearFrameEvents();
-      // The mouse is polled every frame. The keyboard poll is never called from here, so key state
-      // changes only through OnKeyDown and OnKeyUp.
+      // The keyboard and mouse are polled every frame; OnKeyDown and OnKeyUp can also be fed from
+      // outside.
+      CheckAsyncKeyboardState();
       CheckAsyncMouseState();
 
       // Slot 4 is skipped, because it has no gamepad of its own.

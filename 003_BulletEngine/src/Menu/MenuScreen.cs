@@ -128,7 +128,7 @@ namespace BulletEngine.Menu
             ButtonState mouseButtonState;
             // Only one of select, cancel, click or hover is handled per frame, tried in this
             // order.
-            if (input.IsMenuSelect(ControllingPlayer, out playerIndex))
+            if (input.IsMenuSelect(ControllingPlayer, out playerIndex) && selectedEntry >= 0)
             {
                 OnSelectEntry(selectedEntry, playerIndex, true);
             }
