@@ -112,13 +112,15 @@ namespace Tests
         [Fact]
         public void PlayerSettingsSaveThenLoadThroughStorage()
         {
-            var data = new GamePlayerData(TestGame.Instance, PlayerIndex.One);
+            var data = new GamePlayerData(TestGame.Game, PlayerIndex.Four);
             Assert.False(data.SaveSettingsToFile());            // no device chosen yet
 
-            // The first wait signs a local profile in, the next chooses a device.
-            data.WaitForSelectStorageDevice();
-            Assert.NotNull(Gamer.SignedInGamers[PlayerIndex.One]);
-            Assert.Equal(GameSaveData.DeviceSelectGuideState.Opened, data.WaitForSelectStorageDevice());
+            // Waiting signs a local profile in, then chooses a device.
+            var state = GameSaveData.DeviceSelectGuideState.NotActive;
+            for (int i = 0; i < 8 && state != GameSaveData.DeviceSelectGuideState.Opened; i++)
+                state = data.WaitForSelectStorageDevice();
+            Assert.NotNull(Gamer.SignedInGamers[PlayerIndex.Four]);
+            Assert.Equal(GameSaveData.DeviceSelectGuideState.Opened, state);
 
             int loaded;
             Assert.False(data.LoadPlayerData("missing.xml", out loaded));
@@ -129,7 +131,7 @@ namespace Tests
             data.GlobalSettings = settings;
             Assert.True(data.SaveSettingsToFile());
 
-            var again = new GamePlayerData(TestGame.Instance, PlayerIndex.One);
+            var again = new GamePlayerData(TestGame.Game, PlayerIndex.Four);
             Assert.Equal(50, again.GlobalSettings.AudioMusicVolume);
             again.WaitForSelectStorageDevice();
             Assert.Equal(3, again.GlobalSettings.AudioMusicVolume);

@@ -115,17 +115,16 @@ namespace Bridge
         #region Editing
 
         /// <summary>
-        /// Adds a joint of the current material, as one undoable edit. It is refused when the level
-        /// does not allow the material, the joint cannot be built there, or it takes the cost past
-        /// the budget.
+        /// Adds a joint as one undoable edit. It is refused when the level does not allow the
+        /// material, the joint cannot be built there, or it takes the cost past the budget.
         /// </summary>
-        internal bool TryAddJoint(Vector2Int start, Vector2Int end)
+        internal bool TryAddJoint(Vector2Int start, Vector2Int end, BuildingMaterial material)
         {
-            if (!m_Level.IsMaterialAllowed(m_Material))
+            if (!m_Level.IsMaterialAllowed(material))
                 return false;
             m_Level.SaveUndoPoint();
             GameLevel.PlayerJoint pj;
-            if (!m_Level.AddPlayerJoint(start, end, m_Material, m_World, out pj))
+            if (!m_Level.AddPlayerJoint(start, end, material, m_World, out pj))
                 return false;
             if (m_Level.TotalMaterialsCost > m_Level.m_LevelData.Budget)
             {
@@ -392,7 +391,7 @@ namespace Bridge
             if (m_DragIsMove)
                 MovePoint(start, end);
             else
-                TryAddJoint(start, end);
+                TryAddJoint(start, end, m_Material);
         }
 
         static bool Pressed(InputHandler.PlayerState keys, InputHandler.PlayerState pad, Keys key, InputHandler.eGamepadButtons button)

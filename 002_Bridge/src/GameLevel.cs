@@ -732,7 +732,7 @@ namespace Bridge
                     {// can't build a joint from anchor to anchor if it is entirely underground
                         {// data-driven
                             bool hasAirSpace = false;
-                            for (int i = pStart.X; i < m_LevelData.GroundHeights.Length && i <= pEnd.X; ++i)
+                            for (int i = Math.Min(pStart.X, pEnd.X); i < m_LevelData.GroundHeights.Length && i <= Math.Max(pStart.X, pEnd.X); ++i)
                             {
                                 int groundHeight = m_LevelData.GroundHeights[i];
                                 if (groundHeight != pStart.Y)
@@ -1061,6 +1061,8 @@ namespace Bridge
                     }
                     this.TotalMaterialsCost -= CalcJointCost(oldPJ);
                     ActiveRepresentation.m_PlayerJoints.RemoveJoint(oldPJ);
+                    Vector2Int farEnd = oldPJ.start == startPos ? oldPJ.end : oldPJ.start;
+                    GetJunctionPoint(farEnd.X, farEnd.Y, physicsWorld, false, false)?.Joints.Remove(oldPJ);
                 }
                 RemovePoint(startPos.X, startPos.Y, physicsWorld);
             }
@@ -1131,6 +1133,8 @@ namespace Bridge
                         }
                         this.TotalMaterialsCost -= CalcJointCost(pj);
                         ActiveRepresentation.m_PlayerJoints.RemoveJoint(pj);
+                        Vector2Int farEnd = pj.start == testPos ? pj.end : pj.start;
+                        GetJunctionPoint(farEnd.X, farEnd.Y, physicsWorld, false, false)?.Joints.Remove(pj);
                         // RemoveJoint swaps the last element into slot i, so the same index is
                         // checked again.
                         --i;

@@ -43,10 +43,11 @@ namespace FarseerPhysics.Collision
     internal static class Collider
     {
         /// <summary>
-        /// Tests circle body a against body b. The normal points from b towards a; a negative
-        /// separation is the depth of the overlap.
+        /// Tests circle body a against body b, counting shapes up to margin apart as touching so
+        /// that fast bodies are caught before they pass through. The normal points from b towards
+        /// a; a negative separation is the depth of the overlap.
         /// </summary>
-        public static bool Collide(Body a, Body b, out Vector2 normal, out Vector2 point, out float separation)
+        public static bool Collide(Body a, Body b, float margin, out Vector2 normal, out Vector2 point, out float separation)
         {
             normal = point = Vector2.Zero;
             separation = 0;
@@ -54,14 +55,16 @@ namespace FarseerPhysics.Collision
             if (circle == null)
                 return false;
             Vector2 c = a.Position;
-            float r = circle.Radius;
+            float r = circle.Radius + margin;
 
             if (b.Shape is EdgeShape edge)
             {
                 Vector2 v1 = b.GetWorldPoint(edge.Vertex1), v2 = b.GetWorldPoint(edge.Vertex2);
                 Vector2 e = v2 - v1;
                 float t = e.LengthSquared() > 0 ? MathHelper.Clamp(Vector2.Dot(c - v1, e) / e.LengthSquared(), 0, 1) : 0;
-                return Closest(c, r, v1 + t * e, new Vector2(-e.Y, e.X), out normal, out point, out separation);
+                bool touching = Closest(c, r, v1 + t * e, new Vector2(-e.Y, e.X), out normal, out point, out separation);
+                separation += margin;
+                return touching;
             }
             if (b.Shape is CircleShape other)
             {
@@ -71,7 +74,7 @@ namespace FarseerPhysics.Collision
                     return false;
                 normal = dist > 0 ? d / dist : Vector2.UnitY;
                 point = b.Position + normal * other.Radius;
-                separation = dist - r - other.Radius;
+                separation = dist - circle.Radius - other.Radius;
                 return true;
             }
             if (b.Shape is BoxShape box)
@@ -87,11 +90,12 @@ namespace FarseerPhysics.Collision
                                         : new Vector2(0, Math.Sign(local.Y) == 0 ? 1 : Math.Sign(local.Y));
                     normal = MathUtils.Rotate(b.Rotation, n);
                     point = b.GetWorldPoint(local + n * Math.Min(dx, dy));
-                    separation = -Math.Min(dx, dy) - r;
+                    separation = -Math.Min(dx, dy) - circle.Radius;
                     return true;
                 }
                 if (!Closest(local, r, q, Vector2.UnitY, out normal, out point, out separation))
                     return false;
+                separation += margin;
                 normal = MathUtils.Rotate(b.Rotation, normal);
                 point = b.GetWorldPoint(point);
                 return true;

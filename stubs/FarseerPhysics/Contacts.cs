@@ -30,7 +30,8 @@ namespace FarseerPhysics.Dynamics.Contacts
             normalMass = Mass(Normal);
             tangentMass = Mass(t);
             friction = (float)Math.Sqrt(A.Friction * B.Friction);
-            bias = Math.Min(MaxBiasSpeed, -Baumgarte * invDt * Math.Min(0, Separation + Slop));
+            // Apart: they may close the gap this step but no more. Overlapping: pushed apart gently.
+            bias = Separation > 0 ? -Separation * invDt : Math.Min(MaxBiasSpeed, -Baumgarte * invDt * Math.Min(0, Separation + Slop));
             normalImpulse = tangentImpulse = 0;
         }
 

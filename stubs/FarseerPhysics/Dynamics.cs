@@ -101,7 +101,7 @@ namespace FarseerPhysics.Dynamics
                 b.Torque = 0;
             }
 
-            Collide();
+            Collide(dt);
             List<Joint> joints = JointList.FindAll(j => j.Enabled);
             foreach (Joint j in joints)
                 j.InitVelocityConstraints(dt);
@@ -140,7 +140,7 @@ namespace FarseerPhysics.Dynamics
             }
         }
 
-        private void Collide()
+        private void Collide(float dt)
         {
             m_Contacts.Clear();
             for (int i = 0; i < BodyList.Count; i++)
@@ -156,11 +156,13 @@ namespace FarseerPhysics.Dynamics
                     if (a.IsDisposed || b.IsDisposed || a.IsJoinedTo(b))
                         continue;
 
+                    // How far the two may close in this step.
+                    float margin = (a.LinearVelocity - b.LinearVelocity).Length() * dt + 0.01f;
                     Vector2 normal, point;
                     float separation;
-                    if (Collider.Collide(a, b, out normal, out point, out separation))
+                    if (Collider.Collide(a, b, margin, out normal, out point, out separation))
                         m_Contacts.Add(new Contact(a, b, normal, point, separation));
-                    else if (Collider.Collide(b, a, out normal, out point, out separation))
+                    else if (Collider.Collide(b, a, margin, out normal, out point, out separation))
                         m_Contacts.Add(new Contact(b, a, normal, point, separation));
                 }
             }
