@@ -69,6 +69,8 @@ namespace BulletEngine
 
 			m_SoundManager = new SoundManager(this);
 			m_InputHandler = new InputHandler(this);
+			// Typed characters reach the keyboard and mouse slot, for text entry.
+			Window.TextInput += (s, e) => m_InputHandler.OnCharacter(e.Character, null);
 			// create and initialize the ScreenManager
 			m_ScreenManager = new ScreenManager(this,m_InputHandler, init.MenuSelectSoundFilename);
 
