@@ -367,7 +367,7 @@ namespace Bridge
                 if (m_DragStart == null)
                 {
                     m_DragStart = m_Level.FindNearbyPoint(m_Cursor);
-                    m_DragIsMove = movePressed || pad.IsGamepadButtonDown(InputHandler.eGamepadButtons.X);
+                    m_DragIsMove = movePressed || pad.IsGamepadButtonDown(InputHandler.eGamepadButtons.LeftStick);
                 }
                 else
                     FinishDrag(grid);       // a second A press ends a pad drag
