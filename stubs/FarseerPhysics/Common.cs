@@ -8,8 +8,6 @@ namespace FarseerPhysics.Common
 {
     public class Vertices : List<Vector2>
     {
-        public Vertices() { }
-        public Vertices(IEnumerable<Vector2> vertices) : base(vertices) { }
     }
 
     /// <summary>A 2x2 matrix stored by columns.</summary>
@@ -39,12 +37,12 @@ namespace FarseerPhysics.Common
             return new Vector2(a.Col1.X * v.X + a.Col2.X * v.Y, a.Col1.Y * v.X + a.Col2.Y * v.Y);
         }
 
-        public static float Cross(Vector2 a, Vector2 b) { return a.X * b.Y - a.Y * b.X; }
+        internal static float Cross(Vector2 a, Vector2 b) { return a.X * b.Y - a.Y * b.X; }
 
         /// <summary>The cross product of a scalar (an angular velocity) and a vector.</summary>
-        public static Vector2 Cross(float s, Vector2 a) { return new Vector2(-s * a.Y, s * a.X); }
+        internal static Vector2 Cross(float s, Vector2 a) { return new Vector2(-s * a.Y, s * a.X); }
 
-        public static Vector2 Rotate(float angle, Vector2 v)
+        internal static Vector2 Rotate(float angle, Vector2 v)
         {
             Mat22 m = new Mat22(angle);
             return Multiply(ref m, v);

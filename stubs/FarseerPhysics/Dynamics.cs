@@ -188,7 +188,7 @@ namespace FarseerPhysics.Dynamics
         public float Friction { get; set; } = 0.2f;
         public object UserData { get; set; }
         public Vector2 LinearVelocity { get; set; }
-        public float AngularVelocity { get; set; }
+        internal float AngularVelocity { get; set; }
         public JointEdge JointList { get; internal set; }
 
         internal Body(World world, Shape shape, float density, Vector2 position)
@@ -214,7 +214,7 @@ namespace FarseerPhysics.Dynamics
             set { m_Mass = value; UpdateMass(); }
         }
 
-        public float Inertia { get { return m_Mass * Shape.InertiaPerMass; } }
+        private float Inertia { get { return m_Mass * Shape.InertiaPerMass; } }
 
         public Vector2 Position
         {

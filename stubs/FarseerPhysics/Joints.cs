@@ -154,7 +154,7 @@ namespace FarseerPhysics.Dynamics.Joints
     /// <summary>Keeps its two anchors at the length they had when it was made.</summary>
     public class DistanceJoint : Joint
     {
-        public float Length { get; set; }
+        internal float Length { get; private set; }
         protected float m_Impulse, m_Mass;
         protected Vector2 m_Axis;
 
@@ -210,8 +210,6 @@ namespace FarseerPhysics.Dynamics.Joints
         internal RopeJoint(Body bodyA, Body bodyB, Vector2 localAnchorA, Vector2 localAnchorB)
             : base(bodyA, bodyB, localAnchorA, localAnchorB) { }
 
-        public float MaxLength { get { return Length; } }
-
         private float m_Stretch;
 
         internal override void InitVelocityConstraints(float dt)
@@ -260,7 +258,7 @@ namespace FarseerPhysics.Dynamics.Joints
             m_ReferenceAngle = bodyB.Rotation - bodyA.Rotation;
         }
 
-        public float JointAngle { get { return BodyB.Rotation - BodyA.Rotation - m_ReferenceAngle; } }
+        private float JointAngle { get { return BodyB.Rotation - BodyA.Rotation - m_ReferenceAngle; } }
 
         public override Vector2 GetReactionForce(float invDt) { return invDt * m_Impulse; }
 

@@ -18,7 +18,6 @@ namespace XNAnimation
 
     public class AnimationClip
     {
-        public string Name { get; set; }
     }
 
     public class AnimationClipDictionary : Dictionary<string, AnimationClip> { }
@@ -62,10 +61,8 @@ namespace XNAnimation.Controllers
         public InterpolationMode ScaleInterpolation { get; set; }
         public Matrix[] SkinnedBoneTransforms { get; }
         public Matrix[] InvertedBoneTransforms { get; }
-        public AnimationClip AnimationClip { get; private set; }
-
-        public void StartClip(AnimationClip clip) { AnimationClip = clip; }
-        public void PlayClip(AnimationClip clip) { AnimationClip = clip; }
+        public void StartClip(AnimationClip clip) { }
+        public void PlayClip(AnimationClip clip) { }
         public void Update(TimeSpan elapsedTime, Matrix parent) { }
     }
 }
