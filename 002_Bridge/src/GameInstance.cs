@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
@@ -256,9 +257,7 @@ namespace Bridge
         /// </summary>
         internal HighScores.BridgeGameHighScore CompleteRun(bool passed, out bool wasNewUnlock)
         {
-            int jointCount = 0;
-            foreach (GameLevel.PlayerJoint pj in m_Level.PlayerJoints)
-                jointCount++;
+            int jointCount = m_Level.PlayerJoints.Count();
             int intact = Math.Max(0, jointCount - m_BrokenJointCount);
 
             HighScores.BridgeGameHighScore score = new HighScores.BridgeGameHighScore(Settings.LevelName, HighScores.eBridgeGameType.CrossWater);
@@ -499,8 +498,7 @@ namespace Bridge
         /// </summary>
         internal static Color StressColor(GameLevel.PlayerJoint pj, bool colorBlind)
         {
-            bool broken = pj.physicsJoint != null ? !pj.physicsJoint.Enabled : float.IsInfinity(pj.currentForcePct);
-            if (broken || pj.currentForcePct >= 1)
+            if (pj.currentForcePct >= 1)            // SimUpdate reads a broken joint as infinite
                 return Color.Black;
             return colorBlind ? Color.Lerp(Color.DeepSkyBlue, Color.Orange, pj.currentForcePct)
                               : Color.Lerp(Color.LimeGreen, Color.Red, pj.currentForcePct);

@@ -78,7 +78,7 @@ namespace BulletEngine.Menu
 
         public override void Draw(DualGameTime gameTime, GraphicsDevice graphicsDevice)
         {
-            foreach (GameScreen screen in screens.ToArray())
+            foreach (GameScreen screen in screens)
             {
                 if (screen.ScreenState != ScreenState.Hidden)
                     screen.Draw(gameTime);
