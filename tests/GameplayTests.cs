@@ -80,6 +80,7 @@ namespace Tests
             Assert.True(game.TryAddJoint(P(13, 12), P(16, 11), M.WoodBeam));
             game.RemoveAt(new Vector2(13, 12));                 // removes the point and both beams
             Assert.Empty(game.Level.PlayerJoints);
+            Assert.False(game.TryAddJoint(P(10, 11), P(20, 11), M.WoodBeam));   // too long
 
             game.Undo();
             Assert.Equal(2, game.Level.PlayerJoints.Count());

@@ -116,23 +116,20 @@ namespace Bridge
         #region Editing
 
         /// <summary>
-        /// Adds a joint as one undoable edit. It is refused when the level does not allow the
-        /// material, the joint cannot be built there, or it takes the cost past the budget.
+        /// Adds a joint as one undoable edit. It is refused, keeping the undo of the last edit, when
+        /// the level does not allow the material, the joint cannot be built there, or it takes the
+        /// cost past the budget.
         /// </summary>
         internal bool TryAddJoint(Vector2Int start, Vector2Int end, BuildingMaterial material)
         {
-            if (!m_Level.IsMaterialAllowed(material))
+            float length = (end - start).AsVector2().Length();
+            if (!m_Level.IsMaterialAllowed(material) || length > GameLevel.GetMaxMaterialLength(material)
+                || m_Level.TotalMaterialsCost + GameLevel.GetMaterialCost(material) * (int)length > m_Level.m_LevelData.Budget)
                 return false;
             m_Level.SaveUndoPoint();
             GameLevel.PlayerJoint pj;
             if (!m_Level.AddPlayerJoint(start, end, material, m_World, out pj))
                 return false;
-            if (m_Level.TotalMaterialsCost > m_Level.m_LevelData.Budget)
-            {
-                m_Level.UndoSwap(m_World);
-                m_CanUndo = false;
-                return false;
-            }
             m_CanUndo = true;
             return true;
         }
@@ -320,13 +317,13 @@ namespace Bridge
             if (keys.IsKeyDown(Keys.Right)) pan.X += 1;
             if (keys.IsKeyDown(Keys.Up)) pan.Y += 1;
             if (keys.IsKeyDown(Keys.Down)) pan.Y -= 1;
-            float zoom = pad.GamepadState.Triggers.Left - pad.GamepadState.Triggers.Right;
-            if (keys.WasMouseButtonPressed(InputHandler.MouseButton.WheelUp)) zoom -= 5;
-            if (keys.WasMouseButtonPressed(InputHandler.MouseButton.WheelDown)) zoom += 5;
+            float zoom = (pad.GamepadState.Triggers.Left - pad.GamepadState.Triggers.Right) * dt;
+            if (keys.WasMouseButtonPressed(InputHandler.MouseButton.WheelUp)) zoom -= 0.1f;
+            if (keys.WasMouseButtonPressed(InputHandler.MouseButton.WheelDown)) zoom += 0.1f;
             m_View.Left += pan.X * m_View.Width * dt;
             m_View.Bottom += pan.Y * m_View.Height * dt;
             float oldWidth = m_View.Width;
-            m_View.Width *= 1 + zoom * dt;
+            m_View.Width *= 1 + zoom;
             m_View.Left -= (m_View.Width - oldWidth) / 2;
             m_View.ClampViewport(m_View.ScreenViewport.AspectRatio);
 
