@@ -122,12 +122,11 @@ namespace Bridge
         /// </summary>
         internal bool TryAddJoint(Vector2Int start, Vector2Int end, BuildingMaterial material)
         {
-            float length = (end - start).AsVector2().Length();
-            if (!m_Level.IsMaterialAllowed(material) || length > GameLevel.GetMaxMaterialLength(material)
-                || m_Level.TotalMaterialsCost + GameLevel.GetMaterialCost(material) * (int)length > m_Level.m_LevelData.Budget)
+            GameLevel.PlayerJoint pj = new GameLevel.PlayerJoint { start = start, end = end, material = material };
+            if (!m_Level.IsMaterialAllowed(material) || (end - start).AsVector2().Length() > GameLevel.GetMaxMaterialLength(material)
+                || m_Level.TotalMaterialsCost + m_Level.CalcJointCost(pj) > m_Level.m_LevelData.Budget)
                 return false;
             m_Level.SaveUndoPoint();
-            GameLevel.PlayerJoint pj;
             if (!m_Level.AddPlayerJoint(start, end, material, m_World, out pj))
                 return false;
             m_CanUndo = true;

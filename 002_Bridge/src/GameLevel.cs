@@ -673,7 +673,7 @@ namespace Bridge
             return null;
         }
 
-        private int CalcJointCost(PlayerJoint pj)
+        internal int CalcJointCost(PlayerJoint pj)
         {
             Vector2 delta = (pj.end - pj.start).AsVector2();
             float deltaLen = delta.Length();
