@@ -66,10 +66,13 @@ namespace Tests
 
             Assert.True(game.TryAddJoint(P(13, 11), P(16, 11), M.Roadway));
             Assert.True(game.TryAddJoint(P(10, 11), P(13, 16), M.Roadway));           // 5.8 long: 250
-            Assert.True(game.TryAddJoint(P(16, 11), P(13, 16), M.Roadway));
+            Assert.True(game.TryAddJoint(P(16, 11), P(13, 16), M.WoodBeam));
+            Assert.True(game.TryAddJoint(P(13, 11), P(13, 16), M.WoodBeam));
+            Assert.Equal(650, game.Level.TotalMaterialsCost);
+            Assert.True(game.TryAddJoint(P(16, 11), P(13, 16), M.Roadway));          // replaces its beam: 650 - 50 + 250
             Assert.False(game.TryAddJoint(P(13, 11), P(13, 16), M.Roadway));          // would make 1050 > 880
-            Assert.Equal(800, game.Level.TotalMaterialsCost);
-            Assert.Equal(4, game.Level.PlayerJoints.Count());
+            Assert.Equal(850, game.Level.TotalMaterialsCost);
+            Assert.Equal(5, game.Level.PlayerJoints.Count());
         }
 
         [Fact]
@@ -82,6 +85,12 @@ namespace Tests
             Assert.Empty(game.Level.PlayerJoints);
             Assert.False(game.TryAddJoint(P(10, 11), P(20, 11), M.WoodBeam));   // too long
 
+            game.Undo();
+            Assert.Equal(2, game.Level.PlayerJoints.Count());
+            Assert.Equal(60, game.Level.TotalMaterialsCost);
+
+            Assert.True(game.TryAddJoint(P(10, 11), P(12, 14), M.WoodBeam));
+            Assert.False(game.MovePoint(P(12, 14), P(25, 14)));                 // out of the wood's reach
             game.Undo();
             Assert.Equal(2, game.Level.PlayerJoints.Count());
             Assert.Equal(60, game.Level.TotalMaterialsCost);

@@ -122,13 +122,16 @@ namespace Bridge
         /// </summary>
         internal bool TryAddJoint(Vector2Int start, Vector2Int end, BuildingMaterial material)
         {
-            GameLevel.PlayerJoint pj = new GameLevel.PlayerJoint { start = start, end = end, material = material };
-            if (!m_Level.IsMaterialAllowed(material) || (end - start).AsVector2().Length() > GameLevel.GetMaxMaterialLength(material)
-                || m_Level.TotalMaterialsCost + m_Level.CalcJointCost(pj) > m_Level.m_LevelData.Budget)
+            if (!m_Level.IsMaterialAllowed(material))
                 return false;
             m_Level.SaveUndoPoint();
-            if (!m_Level.AddPlayerJoint(start, end, material, m_World, out pj))
+            GameLevel.PlayerJoint pj;
+            if (!m_Level.AddPlayerJoint(start, end, material, m_World, out pj)
+                || m_Level.TotalMaterialsCost > m_Level.m_LevelData.Budget)
+            {
+                m_Level.RevertRefusedEdit(m_World);
                 return false;
+            }
             m_CanUndo = true;
             return true;
         }
@@ -150,9 +153,13 @@ namespace Bridge
         internal bool MovePoint(Vector2Int from, Vector2Int to)
         {
             m_Level.SaveUndoPoint();
-            bool moved = m_Level.RepositionPoint(true, from, to, m_World);
-            m_CanUndo = moved;
-            return moved;
+            if (!m_Level.RepositionPoint(true, from, to, m_World))
+            {
+                m_Level.RevertRefusedEdit(m_World);
+                return false;
+            }
+            m_CanUndo = true;
+            return true;
         }
 
         internal void Undo()

@@ -502,7 +502,9 @@ namespace Bridge
         /// </summary>
         public void SaveUndoPoint()
         {
-            // Any earlier snapshot is discarded, so only one level of undo exists.
+            // Only one level of undo exists. The earlier snapshot is kept only so that
+            // RevertRefusedEdit can put it back.
+            m_ReplacedUndoPoint = m_ActiveData[1];
             m_ActiveData[1] = new LevelRepresentation();
             m_ActiveData[1].m_PointWeights = null;
             foreach(PlayerJoint pj in ActiveRepresentation.m_PlayerJoints)
@@ -673,7 +675,7 @@ namespace Bridge
             return null;
         }
 
-        internal int CalcJointCost(PlayerJoint pj)
+        private int CalcJointCost(PlayerJoint pj)
         {
             Vector2 delta = (pj.end - pj.start).AsVector2();
             float deltaLen = delta.Length();
