@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using BulletEngine;
@@ -84,6 +85,14 @@ namespace Tests
             client.UpdateClient();
             Assert.Null(client.TryGetObject(ball.NetworkId));
             Assert.Null(host.TryGetObject(ball.NetworkId));
+
+            var gamer = new Microsoft.Xna.Framework.Net.LocalNetworkGamer();
+            var packetOut = new NetPacketWrite();
+            packetOut.WriteInt32(42);
+            packetOut.SendMessage(gamer, null, Microsoft.Xna.Framework.Net.SendDataOptions.Reliable);
+            var packetIn = new NetPacketRead();
+            packetIn.ReceiveData(gamer, out _);
+            Assert.Equal(42, packetIn.ReadInt32());
         }
 
         [Fact]
@@ -103,6 +112,15 @@ namespace Tests
                 if (keys.WasGenericButtonPressed(button))
                     commands.ExecuteMappedCommand(keyMap.GetMappedKeyCommand(button).Value, new DualGameTime());
             Assert.Equal(1, jumps);
+
+            var space = new InputHandler.GenericButton(Keys.Space);
+            keyMap.RemoveKeyMapping(space);
+            Assert.Null(keyMap.GetMappedKeyCommand(space));
+            keyMap.AddMapping(new NameId("Duck"), Keys.Space);
+            Assert.Equal(new NameId("Duck"), keyMap.GetMappedKeyCommand(space));
+
+            input.OnMouseWheel(1, null);
+            Assert.Equal(ButtonState.Pressed, input.GetPlayerState(null).mousePressEvents.Peek().Pressed);
 
             string typed = null;
             var screen = new TextEntryScreen("Name", 2, 8, buffer => typed = buffer.StringBuilder.ToString(),
@@ -188,6 +206,42 @@ namespace Tests
             });
             Assert.Equal(8000, counter);
             Assert.InRange(made, 1, 8);
+
+            // A thread making its first entry while another frees every container's data.
+            var entered = new ManualResetEventSlim();
+            var slow = new BulletEngine.ThreadLocal<object>(() => { entered.Set(); Thread.Sleep(200); return new object(); });
+            Assert.NotNull(slow.Data);
+            slow.FreeData();
+            entered.Reset();
+            var first = new Thread(() => slow.GetData(Thread.CurrentThread)) { IsBackground = true };
+            var free = new Thread(() => ThreadLocalManager.FreeData()) { IsBackground = true };
+            first.Start();
+            entered.Wait();
+            free.Start();
+            Assert.True(first.Join(5000) && free.Join(5000));
+        }
+
+        public class Picker : ListSelectScreen<string>
+        {
+            public Picker(SelectionList<string> items) : base("Pick", items, s => s, null, (i, screen) => { }, null, null) { }
+            public System.Collections.Generic.IList<MenuEntry> Entries { get { return MenuEntries; } }
+            public void SelectNone() { SelectedEntry = -1; }
+        }
+
+        [Fact]
+        public void ListScreenShowsTheLiveListAndSelectNeedsASelectedEntry()
+        {
+            string[] items = { "Oak", "Elm" };
+            var screen = new Picker(new SelectionList<string>(0, items));
+            items[0] = "Elm"; items[1] = "Oak";                // the live list is reordered
+            screen.OnAddScreen();
+            Assert.Equal(new[] { "Elm", "Oak", "<Cancel>" }, screen.Entries.Select(e => e.Text));
+
+            var input = new InputState(new InputHandler(TestGame.Game));
+            input.CurrentKeyboardStates[0] = new KeyboardState(Keys.Enter);
+            screen.SelectNone();                               // as a click outside the entries leaves it
+            screen.HandleInput(input);
+            Assert.False(screen.IsExiting);
         }
 
         class Box : IGridObject

@@ -5,17 +5,66 @@ using BulletEngine;
 using BulletEngine.Utility;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Graphics;
 using Xunit;
 
 namespace Tests
 {
     public class EngineTests
     {
+        class Cell : IOctreeObject
+        {
+            public Vector3 Position { get; set; }
+            public BoundingBox LocalAABB { get; set; }
+            public uint OctNode { get; set; }
+        }
+
         [Fact]
         public void FirstCommitGridAndOctreeRunsComplete()
         {
             OctreeTest.TestOctree();
             FixedObjectGridTest.Test();
+
+            // An object that leaves its deepest cell lands where a fresh insert would put it.
+            var tree = new FixedOctree(new BoundingBox(Vector3.Zero, Vector3.One * 4), 2);
+            var moved = new Cell { Position = new Vector3(0.5f, 1.5f, 0.5f), LocalAABB = new BoundingBox(Vector3.One * -0.1f, Vector3.One * 0.1f) };
+            tree.InsertObject(moved);
+            moved.Position = new Vector3(2.5f, 0.5f, 0.5f);
+            tree.MoveObject(moved);
+            var placed = new Cell { Position = moved.Position, LocalAABB = moved.LocalAABB };
+            tree.InsertObject(placed);
+            Assert.Equal(placed.OctNode, moved.OctNode);
+        }
+
+        class Parent : GameObjectBase
+        {
+            public Parent() : base(TestGame.Game) { }
+            public void Add(GameObjectBase child) { AddComponent(child); }
+        }
+
+        class Child : GameObjectBase
+        {
+            public int Draws;
+            public Child() : base(TestGame.Game) { }
+            public override void Draw(DualGameTime gameTime, GraphicsDevice graphicsDevice) { Draws++; }
+        }
+
+        [Fact]
+        public void ADisabledChildIsNotDrawnAndMeshBoundsComeFromItsVertices()
+        {
+            var parent = new Parent();
+            var child = new Child { Enabled = false };
+            parent.Add(child);
+            parent.Draw(new DualGameTime(), TestGame.Game.GraphicsDevice);
+            Assert.Equal(0, child.Draws);
+            child.Enabled = true;
+            parent.Draw(new DualGameTime(), TestGame.Game.GraphicsDevice);
+            Assert.Equal(1, child.Draws);
+
+            var mesh = new MeshCustomVertex<BulletEngine.VertexPosition>(new SceneManager(TestGame.Game), (e, s, t) => false, null, 0);
+            mesh.VertexData = new[] { new BulletEngine.VertexPosition(new Vector3(-1, 0, 0)), new BulletEngine.VertexPosition(new Vector3(3, 0, 0)) };
+            Assert.Equal(new Vector3(1, 0, 0), mesh.BoundingSphere.Center);
+            Assert.Equal(2, mesh.BoundingSphere.Radius, 3);
         }
 
         [Fact]
@@ -100,7 +149,7 @@ namespace Tests
         public void ThreadWorkPoolRunsEveryPriorityAndDrains()
         {
             int done = 0;
-            ThreadWorkPool.NumDesiredThreads = 2;
+            ThreadWorkPool.NumDesiredThreads = 6;           // more than the pool's four threads
             for (int p = 0; p < (int)ThreadWorkPool.WorkPriority._Count; p++)
                 ThreadWorkPool.AddWorkItem(o => Interlocked.Add(ref done, (int)o), p + 1, (ThreadWorkPool.WorkPriority)p);
 

@@ -54,6 +54,17 @@ namespace Tests
         }
 
         [Fact]
+        public void TheVehicleWheelAnimatesWithOrWithoutABackground()
+        {
+            var anim = new SpriteAnim(null, "Texture/VehicleWheel", 8f, TestGame.Game.Content, new Random(1));
+            var batch = new Microsoft.Xna.Framework.Graphics.SpriteBatch(TestGame.Game.GraphicsDevice);
+            batch.Begin();
+            anim.Draw(new Rectangle(0, 0, 32, 32), batch);
+            anim.Draw(Vector2.Zero, Vector2.Zero, 32, batch);
+            batch.End();
+        }
+
+        [Fact]
         public void JointsCostMoneyWithinBudgetAndAllowedMaterials()
         {
             var game = Start("World01_Level01");               // roadway and wood, budget 880

@@ -210,12 +210,13 @@ namespace Bridge
             SoundEffect.MasterVolume = MathHelper.Clamp( playerData.GlobalSettings.AudioSoundEffectVolume / 100f, 0, 1 );
 
             m_CurrentSongIndex    = 0;
-            // Skipped when music is already playing. Each successful start adds the handler again,
-            // so repeat calls during playback will not stack handlers, but later restarts can.
+            // Skipped when music is already playing. The handler is removed before it is added, so
+            // a restart never stacks a second one.
             if (m_MusicSongs.Length > 0 && (MediaPlayer.State != MediaState.Playing)) {
                 MediaPlayer.Play(m_MusicSongs[m_CurrentSongIndex]);
 
                 // Wait for this song to finish before starting more
+                MediaPlayer.MediaStateChanged -= OnMediaStateChanged;
                 MediaPlayer.MediaStateChanged += OnMediaStateChanged;
             }
 

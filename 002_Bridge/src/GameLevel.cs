@@ -1228,7 +1228,7 @@ namespace Bridge
                         if (deltaNormDot > 0.7f)
                         {
                             // compute a deficiency score and score it (lower is better)
-                            float deltaNormDotClamped = Math.Max(0.99f, 1.0f - deltaNormDot);
+                            float deltaNormDotClamped = Math.Max(0.01f, 1.0f - deltaNormDot);
                             float newDeviationScore = deltaNormDotClamped * mag;
                             if (newDeviationScore < smallestScore)
                             {

@@ -27,13 +27,13 @@ namespace Bridge
             {
                 BackgroundTex = contentMgr.Load<Texture2D>(bgTexName);
             }
-            // Frames are stacked top to bottom, each as wide as the texture. For example, a strip
-            // 256 pixels high with 64-pixel frames gives 4 frames. Integer division drops any
-            // partial frame at the bottom.
+            // Square frames are stacked top to bottom, each as wide as the texture. For example, a
+            // strip 64 pixels wide and 256 high gives 4 frames. Integer division drops any partial
+            // frame at the bottom.
             AnimTex = contentMgr.Load<Texture2D>(fgTexName);
 
             FrameRate = frameRate;
-            FrameSize = new Vector2Int(AnimTex.Width, BackgroundTex.Height);
+            FrameSize = new Vector2Int(AnimTex.Width, AnimTex.Width);
             NumFrames = AnimTex.Height / FrameSize.Y;
             // Starts on a random whole frame so that several sprites made together do not animate
             // in lockstep.
@@ -52,7 +52,8 @@ namespace Bridge
             int frameNum = (int)(FrameTime * FrameRate).Round_fast() % NumFrames;
             Rectangle sourceRect = new Rectangle(0, FrameSize.Y * frameNum, FrameSize.X, FrameSize.Y);
 
-            batch.Draw(BackgroundTex, destRect, null, Color.White);
+            if (BackgroundTex != null)
+                batch.Draw(BackgroundTex, destRect, null, Color.White);
             batch.Draw(AnimTex, destRect, sourceRect, Color.White);
         }
 
@@ -69,8 +70,9 @@ namespace Bridge
             // Dividing by the frame width makes scale the drawn width in pixels. The background
             // gets the larger layer depth so it sits behind the frame when the batch sorts by
             // depth.
-            batch.Draw(BackgroundTex, position, null, Color.White,
-                0.0f, origin, scale / FrameSize.X, SpriteEffects.None, 0.1f);
+            if (BackgroundTex != null)
+                batch.Draw(BackgroundTex, position, null, Color.White,
+                    0.0f, origin, scale / FrameSize.X, SpriteEffects.None, 0.1f);
 
             batch.Draw(AnimTex, position, sourceRect, Color.White,
                 0.0f, origin, scale / FrameSize.X, SpriteEffects.None, 0.0f);

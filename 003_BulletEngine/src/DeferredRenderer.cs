@@ -291,6 +291,15 @@ namespace BulletEngine
 
         protected void CreateGBuffer(int width, int height)
         {
+            // The targets of an earlier build are released before new ones replace them.
+            if (m_GBufferTargets != null)
+            {
+                foreach (RenderTarget2D[] targets in new[] { m_PostProcRT, m_AmbientOcclusionRT, m_GBufferTargets, new[] { m_LightingRT, m_SavedBackfaces } })
+                    if (targets != null)
+                        foreach (RenderTarget2D rt in targets)
+                            rt.Dispose();
+            }
+
             m_PostProcRT = new RenderTarget2D[2];
             for (int i = 0; i < m_PostProcRT.Length; ++i)
             {
@@ -338,6 +347,7 @@ namespace BulletEngine
             {
                 m_NeedNewGBuffer = true;
                 RenderTarget2D newRT = new RenderTarget2D(Game.GraphicsDevice, rt2d.Width, rt2d.Height, false, rt2d.Format, rt2d.DepthStencilFormat, rt2d.MultiSampleCount, rt2d.RenderTargetUsage);
+                rt2d.Dispose();
                 rt2d = newRT;
                 ClearDeviceTextures();
             }

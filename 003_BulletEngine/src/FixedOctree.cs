@@ -259,9 +259,16 @@ namespace BulletEngine
                 // Find the child AABB
                 uint levelSize = 1U << i;
                 uint localIndex = objNodeInd - levelBase;
-                uint xInd = localIndex % levelSize;
-                uint yInd = (localIndex / levelSize) % levelSize;
-                uint zInd = localIndex / (levelSize * levelSize);
+                // The local index holds one octant per level, three bits each with the root's
+                // child highest, so each level adds one bit to every cell coordinate.
+                uint xInd = 0, yInd = 0, zInd = 0;
+                for (int bit = 0; bit < i; bit++)
+                {
+                    uint octant = (localIndex >> (3 * bit)) & 7;
+                    xInd |= (octant & 1) << bit;
+                    yInd |= ((octant >> 1) & 1) << bit;
+                    zInd |= (octant >> 2) << bit;
+                }
                 Vector3 octreeStart = Extents.Max - Extents.Min;
                 Vector3 octreeObjOctantSize = octreeStart / (float)levelSize;
                 Vector3 objOctantStart = Extents.Min + (new Vector3(xInd, yInd, zInd) * octreeObjOctantSize);

@@ -68,7 +68,7 @@ namespace BulletEngine
             float fmin, fmax;
             // The longest frame time gives the lowest rate. Frame times from 0.01 to 0.05 s show a
             // max of 100 and a min of 20.
-            m_Graph.GetMinMaxMean(out fmax, out fmin, out ft);
+            m_Graph.GetMinMaxMean(out fmin, out fmax, out ft);
 
             // A mean frame time of 0.0167 s reads as about 59.9 fps. A zero frame time gives
             // infinity.

@@ -122,13 +122,11 @@ namespace BulletEngine
                 if (!comp.m_IsInitialized)    // if the child component wasn't initialized, do it now!
                 {
                     comp.Initialize();
-                    // This tests the parent's Enabled flag, not the child's, so a disabled child
-                    // can still get this one update.
-                    if (Enabled)
+                    if (comp.Enabled)
                         comp.Update(gameTime);
                 }
 
-                if (comp.Visible)
+                if (comp.Enabled && comp.Visible)
                     comp.Draw(gameTime, graphicsDevice);
             }
         }
@@ -149,6 +147,8 @@ namespace BulletEngine
 
             // Clears the queue filled just above, so m_Components is empty when this returns.
             FinalRemoveObjects();   // removes any children that just got 'queued' for deletion
+
+            UnloadContent();
         }
 
 

@@ -287,6 +287,18 @@ namespace BulletEngine
 						scale: 1,
 						effects: SpriteEffects.None,
 						layerDepth: 0.5f);
+					batch.DrawString(font, str.StringBuilderValue, new Vector2(pos.X, pos.Y - 1f), shadowColor,
+						rotation: 0,
+						origin: Vector2.Zero,
+						scale: 1,
+						effects: SpriteEffects.None,
+						layerDepth: 0.5f);
+					batch.DrawString(font, str.StringBuilderValue, new Vector2(pos.X, pos.Y + 1f), shadowColor,
+						rotation: 0,
+						origin: Vector2.Zero,
+						scale: 1,
+						effects: SpriteEffects.None,
+						layerDepth: 0.5f);
 					batch.DrawString(font, str.StringBuilderValue, new Vector2(pos.X + 1f, pos.Y), shadowColor,
 						rotation: 0,
 						origin: Vector2.Zero,

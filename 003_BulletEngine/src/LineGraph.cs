@@ -74,9 +74,8 @@ namespace BulletEngine
 		
 		public float FindMaxVal()
 		{
-			// Starts at 0 rather than at m_Values[0], so if every value is negative the result is
-			// 0.
-			float max = 0;
+			// Throws IndexOutOfRange when numValues is 0.
+			float max = m_Values[0];
 			foreach ( float v in m_Values )
 			{
 				if ( v > max ) max = v;
@@ -88,7 +87,7 @@ namespace BulletEngine
 		{
 			// N is clamped to the history length. An N of 0 or less gives an empty array and a NaN
 			// average.
-			float[] lastNVals = new float[ Math.Min( N, m_Values.Length ) ];
+			float[] lastNVals = new float[ Math.Max( 0, Math.Min( N, m_Values.Length ) ) ];
 			for ( int i=0; i < lastNVals.Length; i++ )
 			{
 				lastNVals[i] = m_Values[i];

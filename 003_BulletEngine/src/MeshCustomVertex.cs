@@ -13,7 +13,7 @@ namespace BulletEngine
             new VertexElement(0, VertexElementFormat.Vector3, VertexElementUsage.Position, 0)
         );
 
-        private Vector3 vertexPosition;
+        public Vector3 Position;
 
         public static int SizeInBytes { get { return 12; } }
 
@@ -21,9 +21,8 @@ namespace BulletEngine
 
         public VertexPosition(Vector3 pos)
         {
-            vertexPosition = pos;
+            Position = pos;
         }
-        public Vector3 Position { get { return vertexPosition; } }
     }
 
     /// <summary>

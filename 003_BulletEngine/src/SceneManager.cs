@@ -165,6 +165,8 @@ namespace BulletEngine
                     // scene manager; child ones generally get their shadow maps
                     // provided by their parent, to save re-computing them
                     this.DrawIntoShadowMaps(ref baseSettings);
+                    // Unbinding the shadow map's render target reset the viewport.
+                    baseSettings.GraphicsDevice.Viewport = viewport;
                 }
 
                 // Draw regular objects, with lighting and shadow maps turned on

@@ -263,7 +263,7 @@ namespace BulletEngine
             {
                 // shadowMatrix is applied last, after the translation to Position, so it acts on
                 // the mesh's world-space position.
-                Matrix world = Matrix.CreateScale(m_LocalScale) * modelTransforms[mesh.ParentBone.Index] * Matrix.CreateTranslation(Position) * shadowMatrix;
+                Matrix world = Matrix.CreateScale(m_LocalScale) * m_LocalRotation * modelTransforms[mesh.ParentBone.Index] * Matrix.CreateTranslation(Position) * shadowMatrix;
 
                 shadowEffect.World = world;
 

@@ -263,9 +263,10 @@ namespace BulletEngine
                     instance.Effect.Pan = pan;
                 }
 
-                // Uses 340 as the speed of sound. An emitter closing at 340 gives a ratio of 0.5,
-                // which is -1 octave, and the clamp below keeps the result within -1 to 1.
-                float veloc_adj = (340 / (340 + veloc));
+                // Uses 340 as the speed of sound. An emitter receding at 340 gives a ratio of 0.5,
+                // which is -1 octave; one closing at 340 or faster gives an infinite ratio, and the
+                // clamp below keeps the result within -1 to 1.
+                float veloc_adj = (340 / Math.Max(340 + veloc, 0f));
                 float freq = FrequencyShiftToPitchOctave(veloc_adj);
                 float pitchF = MathHelper.Clamp(pitchAdjustment + freq, -1.0f, 1.0f);
 
@@ -334,10 +335,11 @@ namespace BulletEngine
             catch (InstancePlayLimitException)
             {
                 // silently fail for case of too many sounds playing at once
-                instance.PublicState.State = SoundState.Stopped;
-                // The instance is released while its PublicState is still returned to the caller,
-                // so a later claim may reuse that same object.
+                instance.Effect?.Dispose();
                 m_RetiredEffects.ReleaseClaim(instance);
+                // The released slot keeps its own state, so a later claim cannot reuse the
+                // caller's.
+                return new SoundEffectPlayState() { State = SoundState.Stopped };
             }
 
             return instance.PublicState;
@@ -369,8 +371,9 @@ namespace BulletEngine
             catch (InstancePlayLimitException)
             {
                 // silently fail for case of too many sounds playing at once
-                instance.PublicState.State = SoundState.Stopped;
+                instance.Effect?.Dispose();
                 m_RetiredEffects.ReleaseClaim(instance);
+                return new SoundEffectPlayState() { State = SoundState.Stopped };
             }
 
             return instance.PublicState;

@@ -138,6 +138,11 @@ namespace BulletEngine
 
         T TryNewEntry(Thread thread_id)
         {
+            // Registration takes the manager's lock, so it is done before this container's lock
+            // is taken; the manager's FreeData holds its lock while it takes each container's.
+            // The dictionary check keeps a single registration.
+            ThreadLocalManager.Register(this);
+
             // Slow alloc and set path
             lock (this)
             {
@@ -156,9 +161,6 @@ namespace BulletEngine
                         // Store data for m_data[i] before assigning a valid thread_id to it.
                         m_data[i].m_data = val;
                         m_data[i].m_thread_id = thread_id;
-                        // Registration repeats on every new entry, but the dictionary check keeps
-                        // a single registration.
-                        ThreadLocalManager.Register(this);
                         return val;
                     }
                 }

@@ -67,7 +67,7 @@ namespace BulletEngine
             {
                 lock (m_Threads)
                 {
-                    m_NumDesiredThreads = value;
+                    m_NumDesiredThreads = System.Math.Min(value, MAX_THREADS);
                 }
             }
         }

@@ -35,14 +35,12 @@ namespace BulletEngine
         }
 
         /// <summary>
-        /// Subtracting 0.99999 before truncating turns -1.5 into -2, but a whole negative also
-        /// drops by one: -2.0 gives (int)-2.99999 = -2, while -2.000001 is close enough to wrongly
-        /// give -2.
+        /// Each component is floored as the scalar Floor_fast does.
         /// </summary>
-        public static Vector2Int Floor_fast(Vector2 inVal) { return new Vector2Int(inVal.X >= 0 ? (int)inVal.X : (int)(inVal.X - 0.99999f), inVal.Y >= 0 ? (int)inVal.Y : (int)(inVal.Y - 0.99999f)); }
+        public static Vector2Int Floor_fast(Vector2 inVal) { return new Vector2Int(Floor_fast(inVal.X), Floor_fast(inVal.Y)); }
         public static Vector2Int Round_fast(Vector2 inVal) { return new Vector2Int(inVal.X >= 0 ? (int)(inVal.X + 0.5f) : (int)(inVal.X - 0.49999f), inVal.Y >= 0 ? (int)(inVal.Y + 0.5f) : (int)(inVal.Y - 0.49999f)); }
 
-        public static Vector3Int Floor_fast(Vector3 inVal) { return new Vector3Int(inVal.X >= 0 ? (int)inVal.X : (int)(inVal.X - 0.99999f), inVal.Y >= 0 ? (int)inVal.Y : (int)(inVal.Y - 0.99999f), inVal.Z >= 0 ? (int)inVal.Z : (int)(inVal.Z - 0.99999f)); }
+        public static Vector3Int Floor_fast(Vector3 inVal) { return new Vector3Int(Floor_fast(inVal.X), Floor_fast(inVal.Y), Floor_fast(inVal.Z)); }
 
         public static float Abs_fast(float inVal) { return inVal >= 0 ? inVal : -inVal; }
         public static Vector3 Abs_fast(Vector3 inVal) { return new Vector3(inVal.X >= 0 ? inVal.X : -inVal.X, inVal.Y >= 0 ? inVal.Y : -inVal.Y, inVal.Z >= 0 ? inVal.Z : -inVal.Z); }

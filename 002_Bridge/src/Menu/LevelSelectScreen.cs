@@ -137,10 +137,13 @@ namespace Bridge.Menu
 						}
 					}
 				}
-				else if (entry > mapNamesSelection.Length && entry > 0)
+				else if (entry >= mapNamesSelection.Length && entry > 0)
 				{
 					// We're on "Go >>>"; jump to last map
 					SelectedEntry = entry - 1;
+					// A map the trial hides, the random challenge, is passed over.
+					while (!MenuEntries[SelectedEntry].Enabled)
+						SelectedEntry--;
 				}
 			}
 
@@ -455,7 +458,7 @@ namespace Bridge.Menu
 			}
 			// The base sound is suppressed when a map was chosen, since the level sound was
 			// already played.
-			base.OnSelectEntry(entryIndex, playerIndex, !hasMapSelected);
+			base.OnSelectEntry(entryIndex, playerIndex, playSound && !hasMapSelected);
 		}
 
 		public override void Update(DualGameTime gameTime, bool otherScreenHasFocus, bool coveredByOtherScreen)

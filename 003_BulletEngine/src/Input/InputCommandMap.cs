@@ -79,14 +79,14 @@ namespace BulletEngine.Input
 		{
 			NameId commandName;
 			PartialArrayList<InputHandler.GenericButton> keyList;
-			// The key is removed only from the command's list; the entry in m_KeyMappings stays in
-			// place.
+			// The key is removed from both indexes, so it can be bound to any command again.
 			if ( m_KeyMappings.TryGetValue( key, out commandName ) && m_CommandMappings.TryGetValue( commandName, out keyList ) )
 			{
                 for ( int i = 0; i < keyList.Length; i++ )
                 {
                  	if ( key.Equals( keyList[i] ) )
 					{
+						m_KeyMappings.Remove( key );
 						keyList.RemoveAt( i, true );
 						return;
 					}

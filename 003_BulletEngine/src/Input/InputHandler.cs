@@ -306,12 +306,11 @@ namespace BulletEngine.Input
       MouseButton mb = ticks > 0 ? MouseButton.WheelUp : MouseButton.WheelDown;
       m_PlayerStates[i].mouseButtonsDown[(int)mb] = true;
       m_PlayerStates[i].mouseButtonsPressed[(int)mb] = true;
-      // This event is queued as Released, even though the pressed flags above are set.
       m_PlayerStates[i].mousePressEvents.Enqueue(
           new MousePressEvent()
           {
             Button = mb,
-            Pressed = ButtonState.Released,
+            Pressed = ButtonState.Pressed,
             ClientPosition = m_PlayerStates[i].mouseClientPos
           });
     }

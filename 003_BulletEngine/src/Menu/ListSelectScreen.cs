@@ -122,6 +122,7 @@ namespace BulletEngine.Menu
                 // The cast requires the list to hold no more items than it did at construction. A
                 // longer list would reach the Cancel entry, which is a plain MenuEntry.
                 TMenuEntry item = (TMenuEntry)MenuEntries[x];
+                item.Text = itemString;
 
                 if (m_ItemLockFunc != null)
                 {

@@ -82,6 +82,9 @@ namespace BulletEngine.Net
                 int typeId = netPacket.ReadInt16();
             
                 NetworkHost host = client as NetworkHost;
+                // Only the game's own player controller type may be spawned for a peer.
+                if (typeId != host.GameInfo.PlayerControllerTypeId)
+                    return;
                 NetworkObject ctrl = host.CreateHostObject(typeId, ownerId);
             }
         }

@@ -189,10 +189,10 @@ namespace BulletEngine.Net
 				else if (packetIn.LengthRemaining >= sizeof(Int16))
 				{
 					// Remote packets start with an Int16 length. A packet whose stated length
-					// exceeds the remaining bytes is dropped whole. A zero length is consumed but
-					// not dispatched.
+					// exceeds the bytes after that prefix is dropped whole. A zero length is
+					// consumed but not dispatched.
 					int packetInnerLength = packetIn.PeekInt16();
-					if (packetInnerLength <= packetIn.LengthRemaining)
+					if (packetInnerLength + sizeof(Int16) <= packetIn.LengthRemaining)
 					{
 						packetIn.ReadInt16();
 						if (packetInnerLength > 0)

@@ -145,16 +145,19 @@ namespace BulletEngine.Performance
         {
             var pool = Pool<StatTree>.Instance;
 
-            foreach (var tracker in PerformanceTracker.Trackers)
+            lock (PerformanceTracker.Trackers)
             {
-                var tree = pool.Get();
+                foreach (var tracker in PerformanceTracker.Trackers)
+                {
+                    var tree = pool.Get();
 
-                tree.Name = tracker.Name;
-                tree.ValueTime = (float)tracker.AverageDuration.TotalMilliseconds;
-                tree.DrawTime = true;
-                tree.DrawPct = false;
+                    tree.Name = tracker.Name;
+                    tree.ValueTime = (float)tracker.AverageDuration.TotalMilliseconds;
+                    tree.DrawTime = true;
+                    tree.DrawPct = false;
 
-                trees.Add(tree);
+                    trees.Add(tree);
+                }
             }
         }
 
