@@ -71,8 +71,8 @@ namespace Bridge
             // Measuring all glyphs as one string makes FontHeight cover every button glyph, not
             // just one.
             string allStrButtons = String.Join("", strButtons);
-            Vector2 textTextSize = m_Font.MeasureString(allStrButtons);
-            FontHeight = textTextSize.Y;
+            Vector2 textSize = m_Font.MeasureString(allStrButtons);
+            FontHeight = textSize.Y;
         }
 
         private void LoadContent(ContentManager content, string spriteFontName)

@@ -86,12 +86,12 @@ namespace Bridge
         /// Joints created during a RepositionPoint attempt, kept so they can be rolled back if any
         /// replacement fails.
         /// </summary>
-        PartialArrayList<PlayerJoint> RepositionedJointsAdded = new PartialArrayList<PlayerJoint>(1024);
+        PartialArrayList<PlayerJoint> RepositionedJointsAdded = new PartialArrayList<PlayerJoint>(PlayerJointCapacity);
         /// <summary>
         /// Original joints that a RepositionPoint attempt would replace. They are only committed
         /// for removal if every replacement succeeds.
         /// </summary>
-        PartialArrayList<PlayerJoint> RepositionedJointsDeleted = new PartialArrayList<PlayerJoint>(1024);
+        PartialArrayList<PlayerJoint> RepositionedJointsDeleted = new PartialArrayList<PlayerJoint>(PlayerJointCapacity);
         PartialArray<Vector2Int> tempVecArray = new PartialArray<Vector2Int>(1024);
 
         /// <summary>
@@ -181,7 +181,7 @@ namespace Bridge
                             passValue = randGen.Next(2);
                             curInterval = 0;
                         }
-                        (m_LevelData.GroundHeights)[i] += passValue;
+                        m_LevelData.GroundHeights[i] += passValue;
                         ++curInterval;
                     }
                 }
@@ -354,7 +354,6 @@ namespace Bridge
             m_GroundEffect.View = Matrix.CreateLookAt(Vector3.Zero, -Vector3.UnitZ, Vector3.UnitY);
             m_GroundEffect.Projection = Matrix.CreateOrthographicOffCenter(0.0f, worldView.Width, 0.0f, worldView.Height, 0.0f, 10);
 
-            Vector3 testPt = new Vector3(worldView.Left, worldView.Bottom,0);
             m_GroundEffect.Texture = groundTexture;
 
             device.RasterizerState = RasterizerState.CullNone;
@@ -452,7 +451,7 @@ namespace Bridge
                 // lies on, giving a 0/1 corner mapping for box shapes.
                 texCoord.X = (vert.X > 0) ? 1 : 0;
                 texCoord.Y = (vert.Y > 0) ? 1 : 0;
-                Vector2 tr = ((Vector2)MathUtils.Multiply(ref physicsOrientation, vert)) + physicsPosition;
+                Vector2 tr = MathUtils.Multiply(ref physicsOrientation, vert) + physicsPosition;
                 VertexPositionColorTexture v3 = new VertexPositionColorTexture(new Vector3(tr, polyZ), polyColor, texCoord);
 
                 // The first vertex becomes the fan hub. From the third vertex on, each new vertex
@@ -479,7 +478,6 @@ namespace Bridge
             if(polyVerts.Length < 3)
                 return;
 
-            Viewport vp = device.Viewport;
             m_PolygonEffect.World = Matrix.CreateTranslation(-worldView.Left, -worldView.Bottom, 0);
             m_PolygonEffect.View = Matrix.CreateLookAt(Vector3.Zero, -Vector3.UnitZ, Vector3.UnitY);
             m_PolygonEffect.Projection = Matrix.CreateOrthographicOffCenter(0.0f, worldView.Width, 0.0f, worldView.Height, 0.0f, 10);
@@ -750,9 +748,9 @@ namespace Bridge
                     // material. Simulation mode builds real joints per material instead.
                     if (editMode)
                     {
-                        float thicknessDbl = GetMaterialDrawThickness(pj.material);
-                        body = CreateRectangleJoint(juncStart.PointWeight.Position, juncEnd.PointWeight.Position, thicknessDbl, physicsWorld);
-                        body.UserData = (PlayerJoint)pj;
+                        float thickness = GetMaterialDrawThickness(pj.material);
+                        body = CreateRectangleJoint(juncStart.PointWeight.Position, juncEnd.PointWeight.Position, thickness, physicsWorld);
+                        body.UserData = pj;
                         pj.physicsBody = body;
                     }
                     else
@@ -763,17 +761,17 @@ namespace Bridge
                                 {
                                     {
                                         float angle = GetAngle(ref delta);
-                                        float thicknessDbl = GetMaterialDrawThickness(BuildingMaterial.Roadway);
+                                        float thickness = GetMaterialDrawThickness(BuildingMaterial.Roadway);
 
                                         // A roadway is a solid rectangle so that vehicles (Cat1)
                                         // can drive on it. It is pinned at each end by fragile
                                         // revolute joints that break at the material's stress
                                         // limit.
-                                        Body rect = BodyFactory.CreateRectangle(physicsWorld, deltaLen, thicknessDbl, 1.0f / 300.0f);
+                                        Body rect = BodyFactory.CreateRectangle(physicsWorld, deltaLen, thickness, 1.0f / 300.0f);
                                         rect.Rotation = angle;
                                         // The body is lowered by half its thickness so the top
                                         // surface lies on the line between the junctions.
-                                        rect.Position = (pj.start + pj.end).AsVector2() * 0.5f - new Vector2(0f, thicknessDbl / 2f);
+                                        rect.Position = (pj.start + pj.end).AsVector2() * 0.5f - new Vector2(0f, thickness / 2f);
                                         rect.BodyType = BodyType.Dynamic;
                                         rect.CollisionCategories = Category.Cat2;
                                         rect.CollidesWith = Category.Cat1;// collide with the usual
@@ -786,18 +784,18 @@ namespace Bridge
                                         revJointStart.LowerLimit = -jointBreakAngle;
                                         revJointStart.UpperLimit = jointBreakAngle;
                                         revJointStart.Breakpoint = GetMaxMaterialStress(pj.material);
-                                        revJointStart.UserData = (PlayerJoint)pj;
+                                        revJointStart.UserData = pj;
 
                                         FragileRevoluteJoint revJointEnd = FragileRevoluteJoint.CreateRevoluteJoint(physicsWorld, rect, juncEnd.PointWeight, Vector2.Zero);
                                         revJointEnd.LimitEnabled = juncEnd.IsFixedAnchor;
                                         revJointEnd.LowerLimit = -jointBreakAngle;
                                         revJointEnd.UpperLimit = jointBreakAngle;
                                         revJointEnd.Breakpoint = GetMaxMaterialStress(pj.material);
-                                        revJointEnd.UserData = (PlayerJoint)pj;
+                                        revJointEnd.UserData = pj;
 
                                         // sync-up the end results
                                         pj.physicsBody = rect;
-                                        rect.UserData = (PlayerJoint)pj;
+                                        rect.UserData = pj;
                                         revJointStart.Broke += new Action<Joint, float>(JointBroke);
                                         revJointEnd.Broke += new Action<Joint, float>(JointBroke);
                                     }
@@ -815,7 +813,7 @@ namespace Bridge
                                     basicJoint.Breakpoint = GetMaxMaterialStress(pj.material);
                                     pj.physicsJoint = basicJoint;
 
-                                    basicJoint.UserData = (PlayerJoint)pj;
+                                    basicJoint.UserData = pj;
                                     basicJoint.Broke += new Action<Joint, float>(JointBroke);
                                 }
                                 break;
@@ -828,7 +826,7 @@ namespace Bridge
                                     basicJoint.Breakpoint = GetMaxMaterialStress(pj.material);
                                     pj.physicsJoint = basicJoint;
 
-                                    basicJoint.UserData = (PlayerJoint)pj;
+                                    basicJoint.UserData = pj;
                                     basicJoint.Broke += new Action<Joint, float>(JointBroke);
                                 }
                                 break;

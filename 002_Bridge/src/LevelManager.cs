@@ -132,7 +132,7 @@ internal static class LevelManager
 	/// </summary>
 	public static void CompleteLevel( string levelName, HighScores.BridgeGameHighScore highScore, PlayerIndex activePlayerIndex, out bool wasNewUnlock )
 	{
-        HighScores  highScores = ((BridgeGame)BridgeGame.GetTheGame()).HighScores;
+        HighScores  highScores = BridgeGame.GetTheGame().HighScores;
 		highScores.SaveHighScore( highScore, activePlayerIndex );
 
 		// How did we do
@@ -168,16 +168,16 @@ internal static class LevelManager
         m_UnlockedLevels.Clear();
         m_UnlockedLevels.Add( AllLevels[0].Filename, true );       // first level is always unlocked
         List<Vector2Int>    unlocks;
-		HighScores  highScores = ((BridgeGame)BridgeGame.GetTheGame()).HighScores;
+		HighScores  highScores = BridgeGame.GetTheGame().HighScores;
         highScores.GetGameUnlocks( playerIndex, out unlocks );
         if (unlocks != null) {
-            foreach (Vector2Int Vector2Int in unlocks) {
-                if (!m_AllLevelsById.ContainsKey(Vector2Int.X))      // Note: shouldn't have happened.
+            foreach (Vector2Int unlock in unlocks) {
+                if (!m_AllLevelsById.ContainsKey(unlock.X))      // Note: shouldn't have happened.
                     continue;
-                Dictionary<int,MapEntry>    allLevelsInWorld = m_AllLevelsById[Vector2Int.X];
+                Dictionary<int,MapEntry>    allLevelsInWorld = m_AllLevelsById[unlock.X];
                 // Walks down from the saved level to 1 and skips gaps, so a pair such as (3,10)
                 // opens 3-1 through 3-5 as well as the random level.
-                for (int i = Vector2Int.Y; i >= 1; i--) {
+                for (int i = unlock.Y; i >= 1; i--) {
                     if (!allLevelsInWorld.ContainsKey(i))       // Note: shouldn't have happened.
                         continue;
                     MapEntry    mapEntry    = allLevelsInWorld[i];

@@ -44,7 +44,7 @@ namespace Bridge
 
 			if ( playerIndex.HasValue )
 			{
-				GamePlayerData playerData = ((GameBase)BridgeGame.GetTheGame()).GetPlayerData( playerIndex.Value );
+				GamePlayerData playerData = BridgeGame.GetTheGame().GetPlayerData( playerIndex.Value );
 				if ( playerData != null )
 				{
 					// Integer division drops the ones digit, so a stored 75 loads as step 7.
@@ -184,7 +184,7 @@ namespace Bridge
 		{
 			if ( ControllingPlayer != null )
 			{
-				GamePlayerData playerData = ((GameBase)BridgeGame.GetTheGame()).GetPlayerData( ControllingPlayer.Value );
+				GamePlayerData playerData = BridgeGame.GetTheGame().GetPlayerData( ControllingPlayer.Value );
 				if ( playerData != null )
 				{
 					// The settings are copied out, changed and assigned back, which also works if

@@ -49,7 +49,7 @@ namespace Bridge
         {
             // Wraps the elapsed frame count into the strip. For example, at 2.6 s and 10 fps, 26 %
             // 4 gives frame 2.
-            int frameNum = (int)(FrameTime * FrameRate).Round_fast() % NumFrames;
+            int frameNum = (FrameTime * FrameRate).Round_fast() % NumFrames;
             Rectangle sourceRect = new Rectangle(0, FrameSize.Y * frameNum, FrameSize.X, FrameSize.Y);
 
             if (BackgroundTex != null)
@@ -59,7 +59,7 @@ namespace Bridge
 
         public void Draw(Vector2 position, Vector2 origin, float scale, SpriteBatch batch)
         {
-            int frameNum = (int)(FrameTime * FrameRate).Round_fast() % NumFrames;
+            int frameNum = (FrameTime * FrameRate).Round_fast() % NumFrames;
             Vector2 size = FrameSize.AsVector2();
             // Origin is given in frame-size units relative to the frame centre, so (0,0) centres
             // the sprite and (-0.5,-0.5) anchors its top-left.

@@ -80,7 +80,7 @@ namespace Bridge.Menu
 
             Color tintColor = Color.White * ((float)TransitionAlpha / 255);
             Viewport viewport = ScreenManager.Game.GraphicsDevice.Viewport;
-            Vector2 buttonPos = new Vector2(100, (float)(viewport.TitleSafeArea.Bottom-60));
+            Vector2 buttonPos = new Vector2(100, viewport.TitleSafeArea.Bottom-60);
 
             Vector2 textSize;
             Vector2 pos = new Vector2(400, 150);

@@ -78,7 +78,7 @@ namespace Bridge.Menu
 			{
 				MenuEntry menuEntry = new MenuEntry("Buy Full Game");
 				menuEntry.Selected += MainMenuScreen.BuyGameMenuEntrySelected;
-				menuEntry.OnDraw = buyFullgamentry_OnDraw;
+				menuEntry.OnDraw = buyFullGameEntry_OnDraw;
 				MenuEntries.Add(menuEntry);
 
 				// Inactivate "Random Challenge"
@@ -559,7 +559,7 @@ namespace Bridge.Menu
 
 			// Draw Texture Preview
 			ScreenManager.SpriteBatch.Draw(preview,
-				new Rectangle((int)pos.X, (int)pos.Y, (int)(96 * 3 * devScale), (int)(96 * devScale)),
+				new Rectangle((int)pos.X, (int)pos.Y, (int)(LevelManager.PreviewWidth * 3 * devScale), (int)(LevelManager.PreviewHeight * 3 * devScale)),
 				null,
 				Color.White * transitionAlpha, 0,
 				Vector2.Zero, SpriteEffects.FlipVertically, 0);
@@ -612,7 +612,7 @@ namespace Bridge.Menu
 			origin = MenuItemsOrigin + new Vector2(0, 12f * textSize.Y);
 		}
 
-		void buyFullgamentry_OnDraw(MenuEntry sender, ref Vector2 origin, ref float alpha, Vector2 textSize)
+		void buyFullGameEntry_OnDraw(MenuEntry sender, ref Vector2 origin, ref float alpha, Vector2 textSize)
 		{
 			// The buy entry goes on the same row as Back, 200 units to the right.
 			origin = MenuItemsOrigin + new Vector2(200, 12f * textSize.Y);

@@ -171,7 +171,7 @@ namespace Bridge.Menu
     /// </summary>
     void ConfirmExitMessageBoxAccepted(object sender, PlayerIndexEventArgs e)
     {
-      ((Game)ScreenManager.Game).Exit();
+      ScreenManager.Game.Exit();
     }
 
     /// <summary>

@@ -56,7 +56,7 @@ namespace Bridge.Menu
 			GameInstance.GameSettings settings = BridgeGame.GetTheGame().ActiveGame.Settings;
 			settings.ResetLevelData = true;
 			// Load level again
-			LoadingScreen.Load(ScreenManager, true, new PlayerIndex?(e.PlayerIndex),
+			LoadingScreen.Load(ScreenManager, true, e.PlayerIndex,
 				new GameplayScreen(settings));
 		}
 		void OptionsMenuEntrySelected(object sender, PlayerIndexEventArgs e)
