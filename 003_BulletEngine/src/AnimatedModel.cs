@@ -63,10 +63,10 @@ namespace BulletEngine
             m_SkinnedModel = Game.Content.Load<SkinnedModel>(m_ModelName);
             foreach (ModelMesh mesh in m_SkinnedModel.Model.Meshes)
             {
-                foreach (SkinnedModelBasicEffect skinnedmodel in mesh.Effects)
+                foreach (SkinnedModelBasicEffect skinnedEffect in mesh.Effects)
                 {
-                    skinnedmodel.EnabledLights = EnabledLights.All;
-                    skinnedmodel.LightEnabled = true;
+                    skinnedEffect.EnabledLights = EnabledLights.All;
+                    skinnedEffect.LightEnabled = true;
                 }
             }
 
@@ -114,7 +114,7 @@ namespace BulletEngine
         }
         public override void Draw3D(ref RenderSettings settings, ETechnique technique)
         {
-            Matrix transform = settings.ViewMatrix;
+            Matrix view = settings.ViewMatrix;
             Matrix projection = settings.ProjectionMatrix;
 
             foreach (ModelMesh mesh in m_SkinnedModel.Model.Meshes)
@@ -124,7 +124,7 @@ namespace BulletEngine
                 }
             }
 
-            m_SkinnedModel.Draw(WorldMatrix, transform, projection, m_AnimationController.SkinnedBoneTransforms);
+            m_SkinnedModel.Draw(WorldMatrix, view, projection, m_AnimationController.SkinnedBoneTransforms);
         }
         public override bool CanDrawTechnique(ETechnique technique)
         {

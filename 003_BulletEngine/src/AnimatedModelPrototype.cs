@@ -21,8 +21,8 @@ namespace BulletEngine
     public static AnimatedModelPrototype PreLoadModel(string modelName, GameBase game)
     {
       modelName = modelName.ToLowerInvariant();
-      foreach (var msh in s_ModelPrototypes)
-        if (modelName == msh.ModelName)
+      foreach (var prototype in s_ModelPrototypes)
+        if (modelName == prototype.ModelName)
           return null;
 
       var modelPrototype = new AnimatedModelPrototype(modelName, game);

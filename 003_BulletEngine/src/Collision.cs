@@ -100,11 +100,11 @@ namespace BulletEngine
             // For each of the left, right, top, bottom and far planes, note whether at least one
             // corner of the box lies on the inner side of it. The box counts as visible only
             // when this holds for every one of those planes.
-            bool allVertsOutsideLeft = false;
-            bool allVertsOutsideRight = false;
-            bool allVertsOutsideTop = false;
-            bool allVertsOutsideBottom = false;
-            bool allVertsOutsideFar = false;
+            bool anyCornerInsideLeft = false;
+            bool anyCornerInsideRight = false;
+            bool anyCornerInsideTop = false;
+            bool anyCornerInsideBottom = false;
+            bool anyCornerInsideFar = false;
 
             // The near plane is never tested, so boxes behind the camera are culled only by the
             // side and far planes.
@@ -112,16 +112,16 @@ namespace BulletEngine
 
             foreach (Vector3 corner in bboxCorners)
             {
-                if (frustum.Left.DotCoordinate(corner) <= 0)    allVertsOutsideLeft = true;
-                if (frustum.Right.DotCoordinate(corner) <= 0)    allVertsOutsideRight = true;
-                if (frustum.Top.DotCoordinate(corner) <= 0)   allVertsOutsideTop = true;
-                if (frustum.Bottom.DotCoordinate(corner) <= 0)   allVertsOutsideBottom = true;
-                if (frustum.Far.DotCoordinate(corner) <= 0)     allVertsOutsideFar = true;
+                if (frustum.Left.DotCoordinate(corner) <= 0)    anyCornerInsideLeft = true;
+                if (frustum.Right.DotCoordinate(corner) <= 0)    anyCornerInsideRight = true;
+                if (frustum.Top.DotCoordinate(corner) <= 0)   anyCornerInsideTop = true;
+                if (frustum.Bottom.DotCoordinate(corner) <= 0)   anyCornerInsideBottom = true;
+                if (frustum.Far.DotCoordinate(corner) <= 0)     anyCornerInsideFar = true;
             }
 
-            if (allVertsOutsideLeft == true && allVertsOutsideRight == true &&
-                allVertsOutsideTop == true && allVertsOutsideBottom == true &&
-                allVertsOutsideFar == true)
+            if (anyCornerInsideLeft == true && anyCornerInsideRight == true &&
+                anyCornerInsideTop == true && anyCornerInsideBottom == true &&
+                anyCornerInsideFar == true)
                     return true;
 
             return false;

@@ -281,7 +281,7 @@ namespace BulletEngine
                 int width = Game.GraphicsDevice.PresentationParameters.BackBufferWidth;
                 int height = Game.GraphicsDevice.PresentationParameters.BackBufferHeight;
 
-                width = MAX_LIGHTS;
+                width = 1024;
                 height = 576;
 
                 inverseRenderTargetSize = new Vector2(1f / width, 1f / height);

@@ -160,22 +160,22 @@ namespace BulletEngine
                 Min = Vector3.Zero,
                 Max = Vector3.Zero
             };
-            var m_tracked = collideInput.moveRay.Position;
-            var m_new = m_tracked + collideInput.moveDist * collideInput.moveRay.Direction;
-            var m_trackedAABB = new BoundingBox(
-                m_tracked + bbox.Min,
-                m_tracked + bbox.Max
+            var start = collideInput.moveRay.Position;
+            var end = start + collideInput.moveDist * collideInput.moveRay.Direction;
+            var startAABB = new BoundingBox(
+                start + bbox.Min,
+                start + bbox.Max
             );
-            var m_newAABB = new BoundingBox(
-                m_new + bbox.Min,
-                m_new + bbox.Max
+            var endAABB = new BoundingBox(
+                end + bbox.Min,
+                end + bbox.Max
             );
 
             // Covers the start and end boxes, so every node crossed along a straight move is
             // visited.
             var sweepAABB = new BoundingBox(
-                Vector3.Min(m_trackedAABB.Min, m_newAABB.Min),
-                Vector3.Max(m_trackedAABB.Max, m_newAABB.Max)
+                Vector3.Min(startAABB.Min, endAABB.Min),
+                Vector3.Max(startAABB.Max, endAABB.Max)
             );
 
             Vector3Int gridMin, gridMax;

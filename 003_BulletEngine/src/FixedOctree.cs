@@ -269,8 +269,8 @@ namespace BulletEngine
                     yInd |= ((octant >> 1) & 1) << bit;
                     zInd |= (octant >> 2) << bit;
                 }
-                Vector3 octreeStart = Extents.Max - Extents.Min;
-                Vector3 octreeObjOctantSize = octreeStart / (float)levelSize;
+                Vector3 octreeSize = Extents.Max - Extents.Min;
+                Vector3 octreeObjOctantSize = octreeSize / levelSize;
                 Vector3 objOctantStart = Extents.Min + (new Vector3(xInd, yInd, zInd) * octreeObjOctantSize);
                 BoundingBox childAABB = new BoundingBox(objOctantStart, objOctantStart + octreeObjOctantSize);
                 if (childAABB.Contains(tempAABB) == ContainmentType.Contains)

@@ -72,9 +72,9 @@ namespace BulletEngine
 
             // A mean frame time of 0.0167 s reads as about 59.9 fps. A zero frame time gives
             // infinity.
-            float fps = 1.0f / (float)ft;
-            float fpsMin = 1.0f / (float)fmax;
-            float fpsMax = 1.0f / (float)fmin;
+            float fps = 1.0f / ft;
+            float fpsMin = 1.0f / fmax;
+            float fpsMax = 1.0f / fmin;
 
             // Passing false reports the managed heap size without forcing a collection.
             int mem = (int)System.GC.GetTotalMemory(false);
@@ -84,15 +84,15 @@ namespace BulletEngine
 
             m_StrBuilder.Clear();
             // Bytes to megabytes, so 52428800 shows as 50.000.
-            m_StrBuilder.AppendFloat((float)mem / (1024.0f * 1024.0f), 3);
+            m_StrBuilder.AppendFloat(mem / (1024.0f * 1024.0f), 3);
             m_StrBuilder.Append(" MB\n");
             m_StrBuilder.AppendInt(m_DrawFramesLastSecond, 2);
             m_StrBuilder.Append(" drawfps\n");
-            m_StrBuilder.AppendFloat((float)fps, 2);
+            m_StrBuilder.AppendFloat(fps, 2);
             m_StrBuilder.Append(" fps\n");
-            m_StrBuilder.AppendFloat((float)fpsMin, 4);
+            m_StrBuilder.AppendFloat(fpsMin, 4);
             m_StrBuilder.Append(" min\n");
-            m_StrBuilder.AppendFloat((float)fpsMax, 4);
+            m_StrBuilder.AppendFloat(fpsMax, 4);
             m_StrBuilder.Append(" max\n");
             GameShellBase.DrawText(m_StrBuilder, new Vector2(device.Viewport.Width - 200, device.Viewport.Height - 200), m_SpriteBatch);
 

@@ -193,10 +193,10 @@ namespace BulletEngine
 			framerateStopwatch.Start();
 
 			// Clamp the elapsed game time to 33ms when a frame took longer than that
-			double thirtyThreeFramesPerSecond = 0.0333;
+			double thirtyThreeMilliseconds = 0.0333;
 			// Example: a 50 ms frame adds only 33 ms of game time but all 50 ms of real time, so
 			// the two totals drift apart.
-			if (gameTime.ElapsedGameTime.TotalSeconds > thirtyThreeFramesPerSecond)
+			if (gameTime.ElapsedGameTime.TotalSeconds > thirtyThreeMilliseconds)
 			{
 				TimeSpan gameElapsedTime = new TimeSpan(0, 0, 0, 0, 33);
 				runningGameTime = new DualGameTime(runningGameTime.TotalRealTime + realTime, realTime, runningGameTime.TotalGameTime + gameElapsedTime, gameElapsedTime);
@@ -219,7 +219,7 @@ namespace BulletEngine
 		/// </summary>
 		public void SetDeviceResolution(double width, double height, int scaleFactor)
 		{
-			float factor = (float) scaleFactor / 100.0f;
+			float factor = scaleFactor / 100.0f;
 
 			DeviceRealWidth = (int) ((width * factor) + 0.5);
 			DeviceRealHeight = (int) ((height * factor) + 0.5);

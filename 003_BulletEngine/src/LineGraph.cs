@@ -151,8 +151,8 @@ namespace BulletEngine
 		    float delta = maxVal - minVal;
 		    // With fill, the vertices alternate between line and baseline, forming a triangle
 		    // strip of 2n - 2 triangles. Without fill, n points give n - 1 line segments.
-		    int numVerts = fillUnderLine ? 2 : 1;
-		    int stride = numVerts * m_Values.Length;
+		    int vertsPerValue = fillUnderLine ? 2 : 1;
+		    int vertexCount = vertsPerValue * m_Values.Length;
 		    
 		    // Draw
 		    m_Effect.Projection = Matrix.CreateOrthographicOffCenter(0, m_Values.Length, 0, 1, 0, 1);
@@ -160,10 +160,10 @@ namespace BulletEngine
 		    // Convert our values into vertices
 		    for ( int i=0; i < m_Values.Length; i++ )
 		    {
-		    	m_Vertices[i*numVerts].Position = new Vector3(i, (m_Values[i]-minVal)/delta, 0);
+		    	m_Vertices[i*vertsPerValue].Position = new Vector3(i, (m_Values[i]-minVal)/delta, 0);
 		    	
 		    	if ( fillUnderLine ) 
-		    		m_Vertices[i*numVerts + 1].Position = new Vector3(i, 0, 0);
+		    		m_Vertices[i*vertsPerValue + 1].Position = new Vector3(i, 0, 0);
 		    }
 		    
 		    // Apply the line color
@@ -187,7 +187,7 @@ namespace BulletEngine
 		            (fillUnderLine ? PrimitiveType.TriangleStrip : PrimitiveType.LineStrip,
 		             m_Vertices,
 		             0,
-		             fillUnderLine ? stride - 2 : stride - 1 );
+		             fillUnderLine ? vertexCount - 2 : vertexCount - 1 );
 		    }
 
 			// restore original viewport

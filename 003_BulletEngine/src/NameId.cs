@@ -57,7 +57,7 @@ namespace BulletEngine
             }
 
             // Example: string index 3 with ordinal 2 gives 0x00020003.
-            FullValue = (UInt32)((UInt32)stringIndex | ((UInt32)ordinal << 16));                        
+            FullValue = (UInt32)stringIndex | ((UInt32)ordinal << 16);                        
         }
 
         int IComparable<NameId>.CompareTo(NameId other)

@@ -21,7 +21,7 @@ namespace BulletEngine
             CreateDepthMap,
         }
         /// <summary>
-        /// This holds only three names, while ETechnique has five values, so it cannot be indexed
+        /// This holds only three names, while ETechnique has seven values, so it cannot be indexed
         /// directly by (int)ETechnique.
         /// </summary>
         public static string[] TechniqueNames = new string[] { "Unlit", "CreateShadowMap", "LightWithShadowMap" };

@@ -184,7 +184,7 @@ namespace BulletEngine
             }
 
             // update sound effects
-            float prevMaxSoundLevel = 0;
+            float loudestSoundLevel = 0;
             float soundLevel;
             foreach (SoundPositionInstance instance in m_PlayingEffects)
             {
@@ -193,16 +193,16 @@ namespace BulletEngine
                     // Uses the band from the previous frame, because this frame's loudest level is
                     // still being worked out.
                     AdjustSoundEffect(m_PrevMaxSoundLevel, pitchAdjustment, instance, out soundLevel);
-                    prevMaxSoundLevel = Math.Max(prevMaxSoundLevel, soundLevel);
+                    loudestSoundLevel = Math.Max(loudestSoundLevel, soundLevel);
                 }
             }
-            m_PrevMaxSoundLevel = prevMaxSoundLevel;
+            m_PrevMaxSoundLevel = loudestSoundLevel;
 
             {   // adjust sound volume band for next update
                 float volumeBandFalloff = c_SoundLevelFalloffRate * gameTime.ElapsedGameTimeSeconds;
                 // With a rate r, the band moves toward this frame's loudest level by r times the
                 // elapsed seconds; it never drops below c_BaseSoundLevel.
-                m_PrevMaxSoundLevel = (m_PrevMaxSoundLevel * (1 - volumeBandFalloff)) + (prevMaxSoundLevel * volumeBandFalloff);
+                m_PrevMaxSoundLevel = (m_PrevMaxSoundLevel * (1 - volumeBandFalloff)) + (loudestSoundLevel * volumeBandFalloff);
                 if (m_PrevMaxSoundLevel < c_BaseSoundLevel)
                     m_PrevMaxSoundLevel = c_BaseSoundLevel;
             }
@@ -232,9 +232,8 @@ namespace BulletEngine
 
         private void AdjustSoundEffect(float maxSoundLevel, float pitchAdjustment, SoundPositionInstance instance, out float dbLevelAtListener)
         {
-            // Despite its name this is the plain distance, not the squared distance. Ambient
-            // sounds are treated as one unit away, so they get no distance attenuation.
-            float distSq = instance.IsAmbient ? 1.0f : (m_ListenerPosition - instance.PublicState.Position).Length();
+            // Ambient sounds are treated as one unit away, so they get no distance attenuation.
+            float dist = instance.IsAmbient ? 1.0f : (m_ListenerPosition - instance.PublicState.Position).Length();
             float veloc = 0;
             // Get the velocity along the vector between the emitter and the listener to
             // be used to determine the Doppler shift.
@@ -258,7 +257,7 @@ namespace BulletEngine
                     float turn = Vector3.Dot(dirToEmitter, right);
                     // For example, at a distance of 1 or less the pan is 0, so the sound is
                     // centred; at 2.2 the sensitivity is 0.4; from 3.7 on it is capped at 0.9.
-                    float sensitivity = MathHelper.Clamp((distSq - MinSoundDistance) / 3f, 0.0f, 0.9f); // sounds more than a certain amount away pan behind us, sounds closer pan correct direction
+                    float sensitivity = MathHelper.Clamp((dist - MinSoundDistance) / 3f, 0.0f, 0.9f); // sounds more than a certain amount away pan behind us, sounds closer pan correct direction
                     float pan = sensitivity * turn;
                     instance.Effect.Pan = pan;
                 }
@@ -283,12 +282,12 @@ namespace BulletEngine
             // ...And now scale the sound volume based on the computed sound pressure level.
             float baseLoudness = c_BaseSoundLevel;
 
-            float distMinOne = Math.Max(1f, distSq);
+            float distMinOne = Math.Max(1f, dist);
             // Inverse-square falloff of -20·log10(d) dB; for example a 120 dB sound heard at 10
             // units arrives at 100 dB. Distances under 1 are raised to 1, so nothing gets louder
             // than its base level.
             float finalLoudness = instance.PublicState.dBPressureLevel - 20 * (float)Math.Log10(distMinOne / MinSoundDistance);
-            dbLevelAtListener = (float)finalLoudness;
+            dbLevelAtListener = finalLoudness;
 
             float relativeLoudness = finalLoudness / baseLoudness;
 

@@ -92,11 +92,11 @@ namespace BulletEngine
             val = Math.Abs(val);
 
             // Split value into to two parts
-            long valFrac = (long)((decimalDigits == 0) ? val + .5 : val);   // integer part of the value
-            // With decimalDigits = 2 and val = 3.14, valFrac = 3 and valD = (0.14 * 100 + .5)
+            long intPart = (long)((decimalDigits == 0) ? val + .5 : val);   // integer part of the value
+            // With decimalDigits = 2 and val = 3.14, intPart = 3 and fracPart = (0.14 * 100 + .5)
             // truncated to 14.
             double fractionMultiplier = Math.Pow(10, decimalDigits);
-            long valD = (long)((val - valFrac) * fractionMultiplier + .5);  // fractional part of the value
+            long fracPart = (long)((val - intPart) * fractionMultiplier + .5);  // fractional part of the value
 
             // write constructed digit array for decimal part
             int i = 0;
@@ -104,8 +104,8 @@ namespace BulletEngine
             // are kept. The loop runs exactly decimalDigits times.
             for (; i < decimalDigits; i++)
             {
-                long digit = valD % 10;
-                valD /= 10;
+                long digit = fracPart % 10;
+                fracPart /= 10;
                 char buff = _itoa_digits[digit + 9];    // index cannot be negative so we add 9 to offset
                 tempBuffer[idx] = buff;
                 idx++;
@@ -121,12 +121,12 @@ namespace BulletEngine
             // writes in reverse order
             do
             {
-                long digit = valFrac % 10;
-                valFrac /= 10;
+                long digit = intPart % 10;
+                intPart /= 10;
                 char buff = _itoa_digits[digit + 9];    // index cannot be negative so we add 9 to offset
                 tempBuffer[idx] = buff;
                 idx++;
-            } while (valFrac != 0); // while digits remain
+            } while (intPart != 0); // while digits remain
 
             if (is_negative) // add sign if number is negative
             {

@@ -21,7 +21,7 @@ namespace BulletEngine
 
         public Vector2 AsVector2()
         {
-            return new Vector2((float)X, (float)Y);
+            return new Vector2(X, Y);
         }
 
         public static Vector2Int operator +(Vector2Int a, Vector2Int b)

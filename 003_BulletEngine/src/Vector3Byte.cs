@@ -27,7 +27,7 @@ namespace BulletEngine
 
         public Vector3 AsVector3()
         {
-            return new Vector3((float)X, (float)Y, (float)Z);
+            return new Vector3(X, Y, Z);
         }
 
         public static bool operator ==(Vector3Byte a, Vector3Byte b)

@@ -62,7 +62,7 @@ namespace BulletEngine.Menu
                 // Copy the loop variable so that each delegate keeps its own index. A for-loop
                 // variable is shared across iterations, so the delegates would otherwise all see
                 // the final value.
-                Int32 x = (Int32)i;
+                Int32 x = i;
                 String itemString = m_StringFunc(m_ItemList[x]);
                 TMenuEntry item = new TMenuEntry() { Text = itemString };
                 if (itemDrawFunc != null)
@@ -117,16 +117,15 @@ namespace BulletEngine.Menu
         {
             for (Int32 i = 0; i < m_ItemList.Length; i++)
             {
-                Int32 x = (Int32)i;
                 String itemString = m_StringFunc(m_ItemList[i]);
                 // The cast requires the list to hold no more items than it did at construction. A
                 // longer list would reach the Cancel entry, which is a plain MenuEntry.
-                TMenuEntry item = (TMenuEntry)MenuEntries[x];
+                TMenuEntry item = (TMenuEntry)MenuEntries[i];
                 item.Text = itemString;
 
                 if (m_ItemLockFunc != null)
                 {
-                    item.Locked = m_ItemLockFunc(m_ItemList[x]);
+                    item.Locked = m_ItemLockFunc(m_ItemList[i]);
                 }
             }
             SelectedEntry = m_ItemList.Selection;

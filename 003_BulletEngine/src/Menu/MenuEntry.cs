@@ -183,8 +183,7 @@ namespace BulletEngine.Menu
 
         public virtual Rectangle GetSelectionArea(MenuScreen screen, Vector2 position)
         {
-            Rectangle result;
-                     result = new Rectangle();
+            Rectangle result = new Rectangle();
             
             Vector2 origin = new Vector2(0, screen.ScreenManager.Font.LineSpacing / 2);
             // The rectangle uses the same half-line origin as Draw, so it matches the drawn text

@@ -24,7 +24,7 @@ namespace BulletEngine.Menu
         int selectedEntry = 0;
         string menuTitle;
 
-        protected SoundEffect m_SelectionSoundEffect
+        protected SoundEffect SelectionSoundEffect
         {
             get;
             private set;
@@ -72,7 +72,7 @@ namespace BulletEngine.Menu
             {
                 String selectionSoundFile = ScreenManager.SelectionSoundFilename;
                 if (selectionSoundFile != null)
-                    m_SelectionSoundEffect = ScreenManager.Game.Content.Load<SoundEffect>(selectionSoundFile);
+                    SelectionSoundEffect = ScreenManager.Game.Content.Load<SoundEffect>(selectionSoundFile);
             }
             catch (ContentLoadException e)
             {
@@ -149,10 +149,10 @@ namespace BulletEngine.Menu
 
         protected virtual void OnSelectEntry(int entryIndex, PlayerIndex playerIndex, bool playSound)
         {
-            if (playSound && m_SelectionSoundEffect != null)
+            if (playSound && SelectionSoundEffect != null)
             {
                 SoundManager soundManager = GameShellBase.TheGameShell.SoundManager;
-                soundManager.PlayEffectAmbient(m_SelectionSoundEffect, 100, false, true, false);
+                soundManager.PlayEffectAmbient(SelectionSoundEffect, 100, false, true, false);
             }
             menuEntries[entryIndex].OnSelectEntry(playerIndex);
         }

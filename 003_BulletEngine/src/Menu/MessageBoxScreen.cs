@@ -32,11 +32,11 @@ namespace BulletEngine.Menu
         }
 
         /// <summary>
-        /// In this class includeUsageText only controls whether the Cancel entry is shown.
+        /// showCancel adds a Cancel entry beside OK.
         /// </summary>
-        public MessageBoxScreen(string message, bool includeUsageText) : base("")
+        public MessageBoxScreen(string message, bool showCancel) : base("")
         {
-            this.bShowCancel = includeUsageText;
+            this.bShowCancel = showCancel;
 
             this.message = message;
 

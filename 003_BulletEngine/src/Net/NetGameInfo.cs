@@ -85,7 +85,7 @@ namespace BulletEngine.Net
                 // Only the game's own player controller type may be spawned for a peer.
                 if (typeId != host.GameInfo.PlayerControllerTypeId)
                     return;
-                NetworkObject ctrl = host.CreateHostObject(typeId, ownerId);
+                host.CreateHostObject(typeId, ownerId);
             }
         }
 

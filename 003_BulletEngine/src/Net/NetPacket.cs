@@ -20,57 +20,57 @@ namespace BulletEngine.Net
 		public void SerializeReadWrite(ref NetworkObject.DeltaField<bool> delta, bool fullUpdate, NetworkObject ownerThis)
 		{
 			if (IsWriter)
-				((NetPacketWrite)(object)this).WriteDelta(delta, fullUpdate);
+				((NetPacketWrite)this).WriteDelta(delta, fullUpdate);
 			else
-				((NetPacketRead)(object)this).ReadDelta(ref delta, fullUpdate, ownerThis);
+				((NetPacketRead)this).ReadDelta(ref delta, fullUpdate, ownerThis);
 		}
 
 		public void SerializeReadWrite(ref NetworkObject.DeltaField<byte> delta, bool fullUpdate, NetworkObject ownerThis)
 		{
 			if (IsWriter)
-				((NetPacketWrite)(object)this).WriteDelta(delta, fullUpdate);
+				((NetPacketWrite)this).WriteDelta(delta, fullUpdate);
 			else
-				((NetPacketRead)(object)this).ReadDelta(ref delta, fullUpdate, ownerThis);
+				((NetPacketRead)this).ReadDelta(ref delta, fullUpdate, ownerThis);
 		}
 
 		public void SerializeReadWrite(ref NetworkObject.DeltaField<short> delta, bool fullUpdate, NetworkObject ownerThis)
 		{
 			if (IsWriter)
-				((NetPacketWrite)(object)this).WriteDelta(delta, fullUpdate);
+				((NetPacketWrite)this).WriteDelta(delta, fullUpdate);
 			else
-				((NetPacketRead)(object)this).ReadDelta(ref delta, fullUpdate, ownerThis);
+				((NetPacketRead)this).ReadDelta(ref delta, fullUpdate, ownerThis);
 		}
 
 		public void SerializeReadWrite(ref NetworkObject.DeltaField<int> delta, bool fullUpdate, NetworkObject ownerThis)
 		{
 			if (IsWriter)
-				((NetPacketWrite)(object)this).WriteDelta(delta, fullUpdate);
+				((NetPacketWrite)this).WriteDelta(delta, fullUpdate);
 			else
-				((NetPacketRead)(object)this).ReadDelta(ref delta, fullUpdate, ownerThis);
+				((NetPacketRead)this).ReadDelta(ref delta, fullUpdate, ownerThis);
 		}
 
 		public void SerializeReadWrite(ref NetworkObject.DeltaField<float> delta, bool fullUpdate, NetworkObject ownerThis)
 		{
 			if (IsWriter)
-				((NetPacketWrite)(object)this).WriteDelta(delta, fullUpdate);
+				((NetPacketWrite)this).WriteDelta(delta, fullUpdate);
 			else
-				((NetPacketRead)(object)this).ReadDelta(ref delta, fullUpdate, ownerThis);
+				((NetPacketRead)this).ReadDelta(ref delta, fullUpdate, ownerThis);
 		}
 
 		public void SerializeReadWrite(ref NetworkObject.DeltaField<Vector3> delta, bool fullUpdate, NetworkObject ownerThis)
 		{
 			if (IsWriter)
-				((NetPacketWrite)(object)this).WriteDelta(delta, fullUpdate);
+				((NetPacketWrite)this).WriteDelta(delta, fullUpdate);
 			else
-				((NetPacketRead)(object)this).ReadDelta(ref delta, fullUpdate, ownerThis);
+				((NetPacketRead)this).ReadDelta(ref delta, fullUpdate, ownerThis);
 		}
 
 		public void SerializeReadWrite(ref NetworkObject.DeltaField<Vector3Int> delta, bool fullUpdate, NetworkObject ownerThis)
 		{
 			if (IsWriter)
-				((NetPacketWrite)(object)this).WriteDelta(delta, fullUpdate);
+				((NetPacketWrite)this).WriteDelta(delta, fullUpdate);
 			else
-				((NetPacketRead)(object)this).ReadDelta(ref delta, fullUpdate, ownerThis);
+				((NetPacketRead)this).ReadDelta(ref delta, fullUpdate, ownerThis);
 		}
 	}
 
@@ -87,11 +87,11 @@ namespace BulletEngine.Net
 
 		public void WriteBool(bool val)
 		{
-			((System.IO.BinaryWriter)m_NetBuffer).Write(val);
+			m_NetBuffer.Write(val);
 		}
 		public void WriteByte(byte val)
 		{
-			((System.IO.BinaryWriter)m_NetBuffer).Write(val);
+			m_NetBuffer.Write(val);
 		}
 		public void WriteChar(char val)
 		{
@@ -99,15 +99,15 @@ namespace BulletEngine.Net
 		}
 		public void WriteInt16(short val)
 		{
-			((System.IO.BinaryWriter)m_NetBuffer).Write(val);
+			m_NetBuffer.Write(val);
 		}
 		public void WriteInt32(int val)
 		{
-			((System.IO.BinaryWriter)m_NetBuffer).Write(val);
+			m_NetBuffer.Write(val);
 		}
 		public void WriteFloat(float val)
 		{
-			((System.IO.BinaryWriter)m_NetBuffer).Write(val);
+			m_NetBuffer.Write(val);
 		}
 		public void WriteVector2(Vector2 val)
 		{
@@ -132,24 +132,21 @@ namespace BulletEngine.Net
 		/// </summary>
 		public void WriteString(string val)
 		{
-			int iVal = val.Length;
-			Int16 realVal = (Int16)iVal;
+			Int16 realVal = (Int16)val.Length;
 			this.WriteInt16(realVal);
 			for (int i = 0; i < realVal; i++)
 				this.WriteChar(val[i]);
 		}
 		public void WriteString(StringBuilderNG val)
 		{
-			int iVal = val.Length;
-			Int16 realVal = (Int16)iVal;
+			Int16 realVal = (Int16)val.Length;
 			this.WriteInt16(realVal);
 			for (int i = 0; i < realVal; i++)
 				this.WriteChar(val[i]);
 		}
 		public void WriteString(PartialArray<char> val)
 		{
-			int iVal = val.Length;
-			Int16 realVal = (Int16)iVal;
+			Int16 realVal = (Int16)val.Length;
 			this.WriteInt16(realVal);
 			for (int i = 0; i < realVal; i++)
 				this.WriteChar(val[i]);
@@ -235,7 +232,7 @@ namespace BulletEngine.Net
 		/// </summary>
 		public void Reset()
 		{
-			((System.IO.BinaryWriter)m_NetBuffer).Seek(0, System.IO.SeekOrigin.Begin);
+			m_NetBuffer.Seek(0, System.IO.SeekOrigin.Begin);
 		}
 	}
 }

@@ -104,14 +104,13 @@ namespace BulletEngine.Net
                     int maxPlayers, minPlayers;
                     AnalyzeTeamBalance(out maxPlayers, out minPlayers);
 
-                    // This is the size before joining; the +1 below accounts for the joining
-                    // player.
-                    int teamSizeAfterJoin = team.Length;
-                    if(teamSizeAfterJoin < maxPlayers)
+                    // The +1 below accounts for the joining player.
+                    int teamSize = team.Length;
+                    if(teamSize < maxPlayers)
                     {
                         success = true; // join team with too few players
                     }
-                    else if(teamSizeAfterJoin + 1 - minPlayers <= Settings.MaxTeamSizeSpread)
+                    else if(teamSize + 1 - minPlayers <= Settings.MaxTeamSizeSpread)
                     {
                         success = true; // join team specified is == maxPlayers or teamsize is within spread limit
                     }
@@ -204,7 +203,7 @@ namespace BulletEngine.Net
         private void UpdatePlayerRoster()
         {
             // update spectators list
-            UpdateTeamRoster(Spectators, (byte) SpectatorTeam);
+            UpdateTeamRoster(Spectators, SpectatorTeam);
 
             // update all teams lists
             for (int i = 0; i < Teams.Length; i++)

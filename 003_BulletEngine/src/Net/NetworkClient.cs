@@ -43,7 +43,7 @@ namespace BulletEngine.Net
 		/// Both temp handshake buffers are sized to the version bytes. Only the host fills its
 		/// buffer with random bytes; the client buffer stays zeroed here.
 		/// </summary>
-		protected NetworkClient(bool _IsHost, GameObjectBase inOwnerGameObject)
+		protected NetworkClient(bool isHost, GameObjectBase inOwnerGameObject)
 		{
 			OwnerGameObject = inOwnerGameObject;
 			ObjectMap = new NetworkObjectMap(this);
@@ -51,7 +51,7 @@ namespace BulletEngine.Net
 			HandshakeHostTempBytes = new byte[HandshakeStringBytes.Length];
 			HandshakeClientTempBytes = new byte[HandshakeStringBytes.Length];
 
-			if (_IsHost)
+			if (isHost)
 			{
 				using (RNGCryptoServiceProvider rnd = new RNGCryptoServiceProvider())
 					rnd.GetBytes(HandshakeHostTempBytes);

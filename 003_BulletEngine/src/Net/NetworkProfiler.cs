@@ -77,7 +77,7 @@ namespace BulletEngine.Net
             s_StrBuilder.AppendInt(statsLastInterval.numSend);
             s_StrBuilder.Append(")");
 
-            spriteBatch.DrawString(font, s_StrBuilder.StringBuilderValue, (Vector2)pos, Color.White);
+            spriteBatch.DrawString(font, s_StrBuilder.StringBuilderValue, pos, Color.White);
             var strSize = font.MeasureString(s_StrBuilder.StringBuilderValue);
             pos.Y += strSize.Y;
 
@@ -90,7 +90,7 @@ namespace BulletEngine.Net
             s_StrBuilder.AppendInt(statsLastInterval.numRecv);
             s_StrBuilder.Append(")");
 
-            spriteBatch.DrawString(font, s_StrBuilder.StringBuilderValue, (Vector2)pos, Color.White);
+            spriteBatch.DrawString(font, s_StrBuilder.StringBuilderValue, pos, Color.White);
             strSize = font.MeasureString(s_StrBuilder.StringBuilderValue);
             // The connection column starts 175 pixels to the right and the object-type column 350
             // pixels to the right, both aligned to the top.
@@ -105,7 +105,7 @@ namespace BulletEngine.Net
                 s_StrBuilder.Append(") bytes: ");
                 s_StrBuilder.AppendInt(pair.Value);
 
-                spriteBatch.DrawString(font, s_StrBuilder.StringBuilderValue, (Vector2)pos, Color.White);
+                spriteBatch.DrawString(font, s_StrBuilder.StringBuilderValue, pos, Color.White);
                 strSize = font.MeasureString(s_StrBuilder.StringBuilderValue);
                 pos.Y += strSize.Y;
             }
@@ -127,7 +127,7 @@ namespace BulletEngine.Net
                 s_StrBuilder.AppendInt(pair.Value / statsCurrent.numFrames);
                 s_StrBuilder.Append(" avg)");
 
-                spriteBatch.DrawString(font, s_StrBuilder.StringBuilderValue, (Vector2)pos, Color.White);
+                spriteBatch.DrawString(font, s_StrBuilder.StringBuilderValue, pos, Color.White);
                 strSize = font.MeasureString(s_StrBuilder.StringBuilderValue);
                 pos.Y += strSize.Y;
             }

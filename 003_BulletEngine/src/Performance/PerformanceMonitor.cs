@@ -74,8 +74,8 @@ namespace BulletEngine.Performance
 				int total = Interlocked.Exchange(ref instance.TotalTime, 0);
 				// TotalTime and dt are ticks. 5 ms of tracked time over a 1000 ms interval
 				// spanning 60 frames gives 0.5% and about 0.083 ms per frame.
-				float percent = ((float)total / (float)dt) * 100f;
-				float time = (float)new TimeSpan(total).TotalMilliseconds / ((float)frames);
+				float percent = ((float)total / dt) * 100f;
+				float time = (float)new TimeSpan(total).TotalMilliseconds / frames;
 
 				// Each value is averaged with the previous one, so older intervals carry half as
 				// much weight each update.
@@ -234,7 +234,7 @@ namespace BulletEngine.Performance
 			{
 				instances = group.Roots;
 			}
-			var instance = FindInSilverlightList(instances, findThis);
+			var instance = FindInList(instances, findThis);
 			if (instance == null)
 			{
 				instance = new TrackerInstance(this);
@@ -261,7 +261,7 @@ namespace BulletEngine.Performance
 			return default(TimeSpan);
 		}
 
-		private T FindInSilverlightList<T>(List<T> list, Predicate<T> pred)
+		private T FindInList<T>(List<T> list, Predicate<T> pred)
 		{
 			foreach (T item in list)
 			{
