@@ -34,9 +34,7 @@ namespace BulletEngine
 
 				StringReader reader = new StringReader(xmlSrc.XmlCode);
 				
-				var _type = typeof(T);
-
-				var xs = new XmlSerializer(_type);
+				var xs = new XmlSerializer(typeof(T));
 
 				var settings = new XmlReaderSettings();
 				// Rejecting DTDs and clearing the resolver keeps the parser from expanding
@@ -51,9 +49,9 @@ namespace BulletEngine
 
 				return true;
 			}
-			catch(Exception _e)
+			catch(Exception e)
 			{
-				exception = _e;
+				exception = e;
 
 				resultVal = default(T);
 
